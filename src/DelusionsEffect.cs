@@ -297,7 +297,7 @@ namespace BrisaVio
         internal void Begin(ENT_Player player)
         {
             _active = BindingState.IsActive("evrovia_delusions") || _runActive;
-            _next = 0f;
+            _nextPass = 0f;
             _passes = 0;
             if (_active)
             {

@@ -87,17 +87,16 @@ namespace BrisaVio
             if (Time.time < _shakeUntil)
             {
                 // The camera control may not exist yet when arming, so it is looked up again on
-                // each shaking frame until found. ShakeCamera(float) is resolved only at that
-                // point.
+                // each shaking frame until found. ShakeCamera(float) is resolved once it is.
                 if (_cameraControl == null)
                 {
                     _cameraControl = FindCameraControl();
-                    if (_cameraControl != null)
-                    {
-                        _shakeCamera = _cameraControl.GetType().GetMethod("ShakeCamera",
-                            BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
-                            new[] { typeof(float) }, null);
-                    }
+                }
+                if (_cameraControl != null && _shakeCamera == null)
+                {
+                    _shakeCamera = _cameraControl.GetType().GetMethod("ShakeCamera",
+                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
+                        new[] { typeof(float) }, null);
                 }
                 // Re-applies the shake every 0.1s, which is about 20 calls over one 2s shake.
                 if (Time.time >= _nextShakeTick)

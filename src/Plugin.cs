@@ -201,6 +201,12 @@ namespace BrisaVio
                 GoldRushPatch.Apply(_harmony);
                 DarknessPatches.Apply(_harmony);
                 VanillaItemGrant.Apply(_harmony);
+                NerotmesisPatch.Apply(_harmony);
+                HostilityPatch.Apply(_harmony);
+                JackpotPatch.Apply(_harmony);
+                MassAuraPatch.Apply(_harmony);
+                UnstablePatch.Apply(_harmony);
+                FragileScriptedDeathPatch.Apply(_harmony);
                 Logger.LogInfo("Effects: numeric values go through BuffContainer (F5 BUFF); assets via CL_AssetManager / WKAssetDatabase; spawning via spawn tables, wave zones and a manual fallback.");
                 SpecAudit.LogStartup();
                 try
@@ -213,7 +219,9 @@ namespace BrisaVio
                         typeof(VioletOrb), typeof(RuntimeEffects), typeof(DelusionsEffect),
                         typeof(BackflipEffect), typeof(MyopiaTeleportEffect),
                         typeof(EchoInvisibilityEffect), typeof(FaceSpawner), typeof(OneHandEffect),
-                        typeof(SpookySpawner), typeof(ItemGrantRetry), typeof(FragileLevelKiller)
+                        typeof(SpookySpawner), typeof(ItemGrantRetry), typeof(FragileLevelKiller),
+                        typeof(HostilitySpawner), typeof(MutatedGenesEffect), typeof(NerotmesisEffect),
+                        typeof(ItemGrantRunner), typeof(FragileHotZoneScheduler), typeof(FragileDeathScheduler)
                     };
                     int added = 0;
                     // Each component is added on its own, so one failing type does not stop the

@@ -111,8 +111,8 @@ namespace BrisaVio
             WKLog.Info("Echo: patched " + count + " sound method(s) for loudness.");
         }
 
-        /// <summary>Patch the PlaySound overloads with the given parameter count whose
-        /// third parameter is a float, by enumerating what actually exists.</summary>
+        /// <summary>Patch the PlaySound overloads with the given parameter count that
+        /// carry a float named volume, by enumerating what actually exists.</summary>
         private static int PatchType(Harmony harmony, string typeName, int parameterCount)
         {
             try
@@ -132,7 +132,7 @@ namespace BrisaVio
                     if (m.Name != "PlaySound") continue;
                     var p = m.GetParameters();
                     if (p.Length != parameterCount) continue;
-                    if (p[2].ParameterType != typeof(float)) continue;
+                    if (Array.Find(p, x => x.Name == "volume" && x.ParameterType == typeof(float)) == null) continue;
 
                     try
                     {
