@@ -57,7 +57,7 @@ namespace BrisaVio
                     _activeDefs.Add(BindingDefs.All[i]);
 
             int count = _activeDefs.Count;
-            _effectsText = "effects: " + Status.CountFull() + " done, " + Status.CountPartial() + " partial, of 33";
+            _effectsText = "effects: " + Status.CountFull() + " done, " + Status.CountPartial() + " partial, of " + BindingDefs.All.Length;
             _activeText = "active: " + (count == 0 ? "none" : BindingState.Describe());
             _itemsText = "items: " + VanillaItemGrant.Status;
 

@@ -81,7 +81,7 @@ namespace BrisaVio
         /// the picker's current selection each time, so a deselect drops its id without tracking
         /// what changed.
         /// </summary>
-        private static void After(object __instance)
+        internal static void After(object __instance)
         {
             try
             {
