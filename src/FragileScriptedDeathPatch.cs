@@ -10,9 +10,9 @@ namespace BrisaVio
 	internal static class FragileScriptedDeathPatch
 	{
 		/// <summary>
-		/// Checked and set before any other work in Kill.
+		/// Checked and set before any other work in Kill: at most one kill a frame.
 		/// </summary>
-		private static bool _killedThisFrame;
+		private static int _killedFrame = -1;
 
 		internal static void Apply(HarmonyLib.Harmony harmony)
 		{
@@ -87,8 +87,8 @@ namespace BrisaVio
 
 		internal static void Kill(string source)
 		{
-			if (_killedThisFrame) return;
-			_killedThisFrame = true;
+			if (_killedFrame == Time.frameCount) return;
+			_killedFrame = Time.frameCount;
 			try
 			{
 				ENT_Player player = ENT_Player.GetPlayer();

@@ -29,6 +29,7 @@ namespace BrisaVio
             "evrovia_echo",
             "evrovia_darkness",
             "evrovia_light_from_the_violet",
+            "evrovia_holly",
             "evrovia_have_rest",
             "evrovia_nerotmesis",
             "evrovia_gold_rush",

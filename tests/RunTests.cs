@@ -55,7 +55,7 @@ public class RunTests
         Assert.Contains("player: not spawned (menu)", menu);
         string run = Harness.Run("start", "wait 1.5", "screen");
         Assert.Contains("health 100/100", run);
-        Assert.DoesNotContain("hell²", Harness.Run("key F7", "screen"));
-        Assert.Contains("hell²", Harness.Run("key F7", "wait 0.5", "screen"));
+        Assert.DoesNotContain("hell²  [F7]", Harness.Run("key F7", "screen"));
+        Assert.Contains("hell²  [F7]", Harness.Run("key F7", "wait 0.5", "screen"));
     }
 }

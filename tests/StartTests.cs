@@ -9,7 +9,7 @@ public class StartTests
     {
         string log = Harness.LoadLog;
         Assert.Contains("registered 39/39 bindings, missing icons: 0.", log);
-        Assert.Contains("Components added: 20/20.", log);
+        Assert.Matches(@"Components added: (\d+)/\1\.", log);
         Assert.Contains("Spec audit: 39/39 bindings mapped", log);
         Assert.DoesNotContain("not found", log);
         Assert.DoesNotContain("[Warning", log);

@@ -49,7 +49,7 @@ public static partial class CL_AssetManager
 
         // Items: prefab name, item name, tag, what using it does.
         AddItem("Item_Piton", "Piton", "Tool", Hand<HandItem>("Piton"));
-        AddItem("Item_Hammer", "Hammer", "Weapon", Hand<HandItem>("Hammer"));
+        AddItem("Item_Hammer", "Hammer", "Weapon", Hand<HandItem_Melee>("Hammer"));
         AddItem("Item_Handgun", "Handgun", "Weapon", Hand<HandItem>("Handgun"));
         AddItem("Item_Flashlight", "Flashlight", "Tool", Hand<HandItem>("Flashlight"));
         AddItem("Item_Food_Bar", "Food Bar", "Food", Food("Food_Bar", 20f));
@@ -58,6 +58,7 @@ public static partial class CL_AssetManager
         HandItem_Buff injector = Hand<HandItem_Buff>("Injector");
         injector.buff = new BuffContainer("injector", new[] { "addSpeed" }, new[] { 0.25f }, 20f);
         AddItem("Item_Injector", "Injector", "Medical", injector);
+        AddBindingsAItems();
 
         Perk grip = AddPerk("perk_grip", "Grip Strength");
         AddPerk("perk_lightweight", "Lightweight");
@@ -76,13 +77,22 @@ public static partial class CL_AssetManager
         AddDenizen<DEN_Roach>("Denizen_Roach_Gold");
         AddDenizen<Denizen>("Denizen_Bloodbug");
         AddDenizen<Denizen>("Denizen_Gasbag");
-        AddDenizen<Denizen>("Denizen_Phage");
+        AddDenizen<Denizen>("Denizen_Phage").biteBuff = new BuffContainer("poisoned", new[] { "addSpeed" }, new[] { -0.2f }, 60f);
         AddDenizen<Denizen>("Denizen_Mask");
         AddDenizen<DEN_Crawler>("Denizen_Crawler");
         AddDenizen<DEN_DeathFloor>("Denizen_DeathFloor");
         AddDenizen<DEN_Face>("Denizen_Face");
         AddDenizen<DEN_Hunter>("Denizen_Hunter");
         AddDenizen<DEN_Mother>("Denizen_Mother");
+        AddDenizen<DEN_Roach>("Denizen_Roach_Platinum");
+        AddDenizen<DEN_Roach>("Denizen_Roach_Flying_Ruby");
+        AddDenizen<Denizen>("Denizen_Vernal_Gasbag");
+        AddDenizen<Denizen>("Denizen_Sprider");
+        AddDenizen<Denizen>("Denizen_Adenocell");
+        AddDenizen<Denizen>("Denizen_Barnacle_Small").moveSpeed = 0f; // barnacles stay where they grow
+        AddDenizen<Denizen>("Denizen_Barnacle_Harpoon").moveSpeed = 0f;
+        Denizen remains = AddDenizen<Denizen>("Denizen_Remains"); // a climber who did not make it: lies still
+        remains.moveSpeed = 0f; remains.attackDamage = 0f;
         _db.entityPrefabs.Add(Body<GameEntity>("Entity_Jack").gameObject);
 
         // Levels, bottom to top; each region's subregions hold them.
@@ -96,16 +106,19 @@ public static partial class CL_AssetManager
         Put(l, "Denizen_Roach", 6f, 6f);
         l = Level("M1_Breakroom", true, brk);
         Prop(l, "Prop_Locker", 3f, 2f); Put(l, "Item_Injector", 1f, 2f);
+        Radio(l, new Vector3(1.5f, 0.5f, 0f), "RadioStation_Silos_FM", "RadioStation_Delta0019");
         Child(l, "Upgrade_Console", new Vector3(-3f, 0f, 3f)).AddComponent<UT_PerkGiver>().perks.Add(grip);
         l = Level("M2_Pipeworks_Trough", false, trough);
-        Prop(l, "Prop_Crate", 3f, 2f); Put(l, "Item_Beans", 1f, 2f);
+        Prop(l, "Prop_Crate", 3f, 2f); Put(l, "Item_Beans", 1f, 2f); Put(l, "Denizen_DeathFloor", 0f, -35f); // the Mass down the trough
         l = Level("M3_Lambda_Labs", false, lambda);
         Put(l, "Item_Hammer", 1f, 2f); Put(l, "Denizen_Bloodbug", 0f, 10f);
         l = Level("M3_Hotzone", false, hot);
-        Child(l, "Heater", Vector3.zero).AddComponent<UT_Heater>();
-        Child(l, "Zone_Hotzone_Failure", Vector3.up).AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 4f);
+        Child(l, "Heater", new Vector3(12f, 0f, 12f)).AddComponent<UT_Heater>();
+        Child(l, "Zone_Hotzone_Failure", new Vector3(0f, 1f, -15f)).AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 4f);
         l.transform.Find("Zone_Hotzone_Failure").gameObject.AddComponent<UT_EventZone>();
     }
+
+    static partial void AddBindingsAItems();
 
     static GameObject Child(GameObject parent, string name, Vector3 local)
     {
@@ -119,6 +132,7 @@ public static partial class CL_AssetManager
     {
         GameObject go = Child(_root, name, Vector3.zero);
         go.AddComponent<MeshRenderer>();
+        go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name }; // its model
         go.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
         return go.AddComponent<T>();
     }
@@ -169,7 +183,7 @@ public static partial class CL_AssetManager
         return t;
     }
 
-    static void AddDenizen<T>(string name) where T : Denizen { _db.denizenPrefabs.Add(Body<T>(name).gameObject); }
+    static T AddDenizen<T>(string name) where T : Denizen { T d = Body<T>(name); _db.denizenPrefabs.Add(d.gameObject); return d; }
 
     static M_Subregion Sub(string region, string name)
     {
@@ -195,10 +209,12 @@ public static partial class CL_AssetManager
         BoxCollider floor = Child(go, "Floor", Vector3.zero).AddComponent<BoxCollider>();
         floor.center = new Vector3(0f, -0.5f, 0f);
         floor.size = new Vector3(40f, 1f, 40f);
+        Child(go, "Wall", new Vector3(-8f, 5f, 0f)).AddComponent<BoxCollider>().size = new Vector3(1f, 10f, 16f);
+        Child(go, "Lamp", new Vector3(0f, 4f, 0f)).AddComponent<Light>().range = 12f;
         for (int i = 0; i < 2; i++)
         {
             GameObject h = Child(go, "Handhold_" + (char)('A' + i), new Vector3(i * 4f - 2f, 3f + i * 2f, 5f));
-            h.AddComponent<MeshRenderer>();
+            h.AddComponent<MeshRenderer>().sharedMaterial = FXManager.GetSharedHandholdMaterial(null, CL_Handhold.ColorType.Normal);
             h.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
             h.AddComponent<CL_Handhold>();
         }

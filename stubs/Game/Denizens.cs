@@ -45,7 +45,12 @@ public partial class Denizen : GameEntity
 
     protected virtual void Act()
     {
-        if (!CanSeeTarget()) return;
+        if (CanSeeTarget()) Hunt();
+    }
+
+    // Walks up to the target and bites.
+    protected void Hunt()
+    {
         Vector3 to = target.position - transform.position;
         if (to.magnitude > attackRange)
         {
@@ -55,7 +60,9 @@ public partial class Denizen : GameEntity
         if (Time.time < _nextAttack || attackDamage <= 0f) return;
         _nextAttack = Time.time + 1f;
         GameEntity prey = target.GetComponent<GameEntity>();
-        if (prey != null) prey.Damage(attackDamage, name);
+        if (prey == null) return;
+        prey.Damage(attackDamage, name);
+        if (biteBuff != null) prey.AddBuff(biteBuff.Copy());
     }
 }
 
@@ -88,7 +95,7 @@ public partial class DEN_DeathFloor : Denizen
     {
         if (target == null) return;
         Vector3 p = transform.position;
-        float speed = riseSpeed * (1f + GetBuff("massSpeedMult"));
+        float speed = EffectiveRiseSpeed;
         transform.position = new Vector3(p.x, Mathf.MoveTowards(p.y, target.position.y, speed * Time.deltaTime), p.z);
         ENT_Player player = target.GetComponent<ENT_Player>();
         if (player != null && Vector3.Distance(transform.position, target.position) <= attackRange) player.Kill("mass");
@@ -99,7 +106,8 @@ public partial class DEN_Mother : Denizen
 {
     protected override void Act()
     {
-        if (CanSeeTarget() && Vector3.Distance(target.position, transform.position) <= attackRange) KillPlayer();
+        // She takes a living player once.
+        if (CanSeeTarget() && Vector3.Distance(target.position, transform.position) <= attackRange) { if (!target.GetComponent<GameEntity>().IsDead()) KillPlayer(); }
         else base.Act();
     }
 

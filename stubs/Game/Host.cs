@@ -130,9 +130,10 @@ public static partial class GameHost
                 + "  jumpHeight " + F(p.jumpHeight) + "  gravity " + F(p.gravity) + (p.dead ? "  DEAD" : "")
                 + "  at (" + F(at.x) + ", " + F(at.y) + ", " + F(at.z) + ")");
             sb.AppendLine("with buffs: speed " + F(p.EffectiveSpeed) + "  jumpHeight " + F(p.EffectiveJump) + "  gravity " + F(p.EffectiveGravity)
-                + "  damage taken x" + F(Mathf.Max(0f, 1f - p.GetBuff("damageResist"))));
+                + "  climb " + F(p.GetClimbSpeed()) + "  damage taken x" + F(Mathf.Max(0f, 1f - p.GetBuff("damageResist"))));
             sb.AppendLine("buffs: " + p.DescribeBuffs());
             sb.AppendLine("perks: " + (p.perks.Count == 0 ? "none" : string.Join(", ", p.perks.ConvertAll(k => k == null ? "?" : k.title))));
+            sb.AppendLine("light here: " + F(LightAt(at)));
             Inventory inv = ENT_Player.GetInventory();
             if (inv != null) sb.AppendLine(inv.Describe());
         }
@@ -150,8 +151,12 @@ public static partial class GameHost
         foreach (MonoBehaviour m in Object.FindObjectsOfType<MonoBehaviour>())
         {
             bool thing = m is Item_Object || m is CL_Prop || (m is GameEntity && !(m is ENT_Player));
-            if (thing && !world.Contains(m.name)) world.Add(m.name);
+            string shown = thing ? m.name + Look(m) : null;
+            if (thing && !world.Contains(shown)) world.Add(shown);
         }
+        DescribeMasses(sb);
+        DescribeView(sb);
+        DescribeClimb(sb);
         sb.AppendLine("scene: " + string.Join(", ", roots));
         sb.Append("in the world: " + (world.Count == 0 ? "nothing" : string.Join(", ", world)));
         return sb.ToString();

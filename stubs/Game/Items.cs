@@ -323,7 +323,7 @@ public partial class Inventory : MonoBehaviour
     public string Describe()
     {
         StringBuilder sb = new StringBuilder("hands:");
-        foreach (Hand h in itemHands) sb.Append(" [").Append(h == null || h.currentItem == null ? "empty" : h.currentItem.Name).Append(']');
+        foreach (Hand h in itemHands) sb.Append(" [").Append(h == null ? "empty" : !h.gameObject.activeSelf ? "disabled" : h.currentItem == null ? "empty" : h.currentItem.Name + h.Look()).Append(']');
         sb.Append("\nbag: ").Append(bagItems.Count == 0 ? "empty" : string.Join(", ", bagItems.ConvertAll(i => i.Name)));
         sb.Append("\npouches:");
         foreach (Pouch p in pouches) sb.Append(" [").Append(string.Join(", ", p.pouchItems.ConvertAll(i => i.Name))).Append(']');

@@ -85,7 +85,7 @@ public partial class M_Gamemode : ScriptableObject
     {
         CL_GameManager gm = CL_GameManager.gMan;
         gm.gamemode = this;
-        WorldLoader.instance.regions = regions;
+        WorldLoader.instance.regions = new List<M_Region>(regions);
         M_Level first = WorldLoader.instance.GenerateWorld();
         gm.SpawnPlayer(first == null ? Vector3.zero : first.SpawnPoint);
         List<string> chosen = StatManager.saveData.GetGamemodeTrinkets(gamemodeName);
@@ -131,7 +131,7 @@ public partial class CL_GameManager : MonoBehaviour
         GameObject go = new GameObject("Player");
         go.tag = "Player";
         go.transform.position = position;
-        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<CharacterController>();
         for (int i = 0; i < 2; i++)
         {
             GameObject h = new GameObject(i == 0 ? "Hand_Left" : "Hand_Right");
@@ -146,6 +146,7 @@ public partial class CL_GameManager : MonoBehaviour
         cam.transform.localPosition = new Vector3(0f, 0.7f, 0f);
         cam.AddComponent<Camera>();
         cam.AddComponent<BaseCRTEffect>();
+        cam.AddComponent<CL_CameraControl>();
         go.AddComponent<UT_AudioClipHandler>();
         go.AddComponent<Inventory>();
         return go.AddComponent<ENT_Player>();

@@ -161,6 +161,7 @@ public partial class ENT_Player : GameEntity
         hands = GetComponentsInChildren<Hand>(true);
         Camera cam = GetComponentInChildren<Camera>(true);
         camTransform = cam == null ? null : cam.transform;
+        cCon = GetComponent<CharacterController>();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -174,6 +175,8 @@ public partial class ENT_Player : GameEntity
     protected override void Update()
     {
         base.Update();
+        ApplyTimeBuff();
+        Move();
         HandAnimation();
     }
 
@@ -223,7 +226,7 @@ public partial class ENT_Player : GameEntity
     }
 
     // Movement values after the run's buffs.
-    public float EffectiveSpeed { get { return speed * (1f + GetBuff("addSpeed")); } }
+    public float EffectiveSpeed { get { return speed * (1f + GetBuff("addSpeed") + (grounded ? GetBuff("addGroundedSpeed") : 0f)); } }
     public float EffectiveJump { get { return jumpHeight * (1f + GetBuff("addJump")); } }
     public float EffectiveGravity { get { return gravity * (1f + GetBuff("addGravity")); } }
 }

@@ -63,7 +63,8 @@ public partial class WorldLoader : MonoBehaviour
 
     void Awake() { instance = this; }
 
-    void Update() { inNewLevel = false; }
+    // A destroyed level is forgotten.
+    void Update() { inNewLevel = false; levels.RemoveAll(l => l == null); }
 
     public M_Level GetCurrentLevel() { return _current; }
 
@@ -91,6 +92,7 @@ public partial class WorldLoader : MonoBehaviour
     }
 
     // The run's order comes from each subregion; the first level loads.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public M_Level GenerateWorld()
     {
         Clear();

@@ -20,6 +20,7 @@ namespace UnityEngine
             Send(Behaviours(), "FixedUpdate");
             Send(Behaviours(), "Update");
             Send(Behaviours(), "LateUpdate");
+            Camera.RenderAll();
             GUI.Drawn.Clear();
             Send(Behaviours(), "OnGUI");
             foreach (Object o in PendingDestroy.ToArray()) if (o.destroyAt <= Time.time + 1e-4f) Object.DestroyImmediate(o);
