@@ -14,6 +14,7 @@ namespace BrisaVio
 
         internal static VioletOrb Instance;
 
+        // Rises while the player stares into the orb; fades once the orb has passed out of view.
         internal float Omen;
         internal Texture OmenTexture;
 
@@ -54,7 +55,8 @@ namespace BrisaVio
             light.color = tint;
             light.range = 8f;
             light.intensity = 2f;
-            OmenTexture = MakeTexture(_holly ? "EvroviaHollyOmen" : "EvroviaVioletOmen", tint);
+            string look = _holly ? "EvroviaHollyOmen" : "EvroviaVioletOmen";
+            if (OmenTexture == null || OmenTexture.name != look) OmenTexture = MakeTexture(look, tint);
             SpecAudit.LogEffect("evrovia_light_from_the_violet");
             if (_holly) SpecAudit.LogEffect("evrovia_holly");
             WKLog.Info((_holly ? "Holly" : "Light from the Violet") + ": the orb follows the player.");
@@ -83,7 +85,6 @@ namespace BrisaVio
                 Vector3 to = _orb.transform.position - eye.position;
                 bool staring = to.magnitude <= StareRange
                     && Vector3.Dot(eye.forward, to.normalized) >= Mathf.Cos(StareAngle * Mathf.Deg2Rad);
-                // Staring into the orb raises the omen; it fades once the orb has passed out of view.
                 Omen = Mathf.MoveTowards(Omen, staring ? 1f : 0f, (staring ? 0.5f : 0.25f) * dt);
                 // Holly sings each time the orb comes into view.
                 if (staring && !_staring && _holly)

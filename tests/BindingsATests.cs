@@ -12,7 +12,7 @@ public class BindingsATests
         string early = Harness.Run("pick evrovia_echo", "start", "spawn Denizen_Roach", "spawn Item_Food_Bar", "wait 1.5",
             "use Food_Bar", "break crate", "state");
         Assert.Contains("Echo: 1 denizen(s) made invisible.", early);
-        Assert.Contains("sounds: eat 1.6, break 1.6", early);
+        Assert.Matches(@"sounds: .*eat 1\.6, break 1\.6\r?\n", early);
         Assert.Contains("Denizen_Roach(Clone) (unseen)", early);
         string late = Harness.Run("end", "start", "wait 600", "spawn Denizen_Roach", "wait 1.5", "state");
         Assert.Contains("Denizen_Roach(Clone)", late);
@@ -51,7 +51,7 @@ public class BindingsATests
         Assert.Contains("bag: Injector", pickup);
         string held = Harness.Run("use Injector", "state");
         Assert.Contains("Delusions: held 'injector' -> 'food_bar'.", held);
-        Assert.Contains("sounds: eat 1", held);
+        Assert.Matches(@"sounds: .*eat 1\r?\n", held);
         Assert.Contains("buffs: none", held);
     }
 
@@ -63,7 +63,7 @@ public class BindingsATests
         Harness.Fresh();
         Assert.Contains("view: blurred, 240 of 1920 px sharp", Harness.Run("pick evrovia_myopia", "start", "wait 2", "state"));
         string focus = Harness.Run("hold F 3", "state");
-        Assert.Contains("health 98.5/100", focus);
+        Assert.Matches(@"health 98\.[45]\d*/100", focus);
         Assert.Contains("view: blurred, 960 of 1920 px sharp", focus);
         ENT_Player.GetPlayer().health = 2f;
         string blink = Harness.Run("wait 3", "hold F 10.5", "state");

@@ -20,8 +20,8 @@ public static class Harness
     // Back to the menu with nothing picked, as between two sessions of play.
     public static void Fresh()
     {
-        Run();
-        if (ENT_Player.GetPlayer() != null) Run("end");
+        Run("end");
+        AudioManager.Played.Clear();
         foreach (Trinket t in GameHost.Picker.selectedTrinkets.ToArray()) GameHost.Picker.DeselectTrinket(t);
         Run("wait 0.1");
     }

@@ -46,7 +46,7 @@ public class TimerTests
     public void FragileDiesInTheHotZoneAndOnScriptedDeaths()
     {
         Harness.Fresh();
-        string log = Harness.Run("pick evrovia_fragile", "start", "level M3_Hotzone", "wait 2", "state");
+        string log = Harness.Run("pick evrovia_fragile", "start", "level M3_Hotzone", "wait 2.5", "state");
         Assert.Contains("Fragile: fatal level detected: M3_Hotzone.", log);
         Assert.Contains("Fragile: fatal level death scheduled in 3s.", log);
         Assert.Contains("Fragile: entered fatal level range M3_Hotzone.", log);

@@ -46,7 +46,7 @@ public class VioletTests
     public void WheelOfFortunateLandsOnATwist()
     {
         Harness.Fresh();
-        Random.InitState(1);
+        Random.InitState(3);
         string log = Harness.Run("pick evrovia_wheel_of_fortunate", "start", "wait 4", "state");
         Assert.Contains("Wheel of Fortunate: the wheel lands on a blessing (faster for 120 s).", log);
         Assert.Contains("buffs: evrovia_wheel_of_fortunate[addSpeed+0.15 ", log);

@@ -209,7 +209,7 @@ public static partial class CL_AssetManager
         BoxCollider floor = Child(go, "Floor", Vector3.zero).AddComponent<BoxCollider>();
         floor.center = new Vector3(0f, -0.5f, 0f);
         floor.size = new Vector3(40f, 1f, 40f);
-        Child(go, "Wall", new Vector3(-8f, 5f, 0f)).AddComponent<BoxCollider>().size = new Vector3(1f, 10f, 16f);
+        for (int i = 0; i < 2; i++) Child(go, "Wall", new Vector3(i * 16f - 8f, 19f, 0f)).AddComponent<BoxCollider>().size = new Vector3(1f, 38f, 16f);
         Child(go, "Lamp", new Vector3(0f, 4f, 0f)).AddComponent<Light>().range = 12f;
         for (int i = 0; i < 2; i++)
         {

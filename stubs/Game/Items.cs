@@ -189,6 +189,7 @@ public partial class Inventory : MonoBehaviour
     {
         public List<Item> pouchItems = new List<Item>();
         public int capacity = 1;
+        public Transform pouchVisual;
     }
 
     public static Inventory instance;
@@ -203,6 +204,7 @@ public partial class Inventory : MonoBehaviour
         itemHands = GetComponentsInChildren<Hand>(true);
         pouches.Add(new Pouch());
         pouches.Add(new Pouch());
+        UpdatePouches(false);
     }
 
     void OnDestroy() { if (ReferenceEquals(instance, this)) instance = null; }
@@ -293,6 +295,7 @@ public partial class Inventory : MonoBehaviour
         Pouch p = new Pouch();
         pouches.Add(p);
         extraPouches.Add(p);
+        UpdatePouches(false);
     }
 
     // The last extra pouch goes; its items fall into the bag.
@@ -303,6 +306,7 @@ public partial class Inventory : MonoBehaviour
         extraPouches.Remove(p);
         pouches.Remove(p);
         bagItems.AddRange(p.pouchItems);
+        UpdatePouches(false);
     }
 
     public Item Find(string name)

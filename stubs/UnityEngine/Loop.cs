@@ -35,8 +35,8 @@ namespace UnityEngine
 
         public static void Run(float seconds)
         {
-            float end = Time.unscaledTime + seconds - 1e-4f;
-            while (Time.unscaledTime < end) Step();
+            // Frames are counted, so a long session's float clock never adds a frame.
+            for (int n = Mathf.RoundToInt(seconds / DeltaTime); n > 0; n--) Step();
         }
 
         public static void Reset()
