@@ -106,7 +106,7 @@ namespace BrisaVio
                 if (Physics.Raycast(at + Vector3.up, Vector3.down, out hit, 10f, ~0, QueryTriggerInteraction.Ignore)) at = hit.point;
                 GameObject prefab = pool[UnityEngine.Random.Range(0, pool.Count)];
                 ModSpawnRegistry.Register(UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity));
-                WKLog.Info("Close Behind: " + prefab.name + " lies 4m behind the player (level=" + MassForms.CurrentLevelName() + ").");
+                WKLog.Info("Close Behind: " + prefab.name + " lies 4m behind the player, at " + at.ToString("0.0") + ".");
             }
             catch (Exception ex)
             {

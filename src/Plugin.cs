@@ -308,9 +308,14 @@ namespace BrisaVio
                 // Euclid Space's region shuffle before the world is built.
                 MethodInfo levelSpawn = AccessTools.Method("M_Level:OnSpawn");
                 MethodInfo build = AccessTools.Method("WorldLoader:GenerateWorld");
-                if (levelSpawn != null) _harmony.Patch(levelSpawn, postfix: new HarmonyMethod(typeof(Effects).GetMethod("SpawnRemains", BindingFlags.NonPublic | BindingFlags.Static)));
-                if (build != null) _harmony.Patch(build, prefix: new HarmonyMethod(typeof(Effects).GetMethod("ShuffleRegionOrder", BindingFlags.NonPublic | BindingFlags.Static)));
-                Logger.LogInfo("Effects hooks: M_Level.OnSpawn " + (levelSpawn != null ? "patched" : "missing") + ", WorldLoader.GenerateWorld " + (build != null ? "patched" : "missing") + ".");
+                if (levelSpawn != null)
+                    _harmony.Patch(levelSpawn, postfix: new HarmonyMethod(typeof(Effects).GetMethod("SpawnRemains",
+                        BindingFlags.NonPublic | BindingFlags.Static)));
+                if (build != null)
+                    _harmony.Patch(build, prefix: new HarmonyMethod(typeof(Effects).GetMethod("ShuffleRegionOrder",
+                        BindingFlags.NonPublic | BindingFlags.Static)));
+                Logger.LogInfo("Effects hooks: M_Level.OnSpawn " + (levelSpawn != null ? "patched" : "missing")
+                    + ", WorldLoader.GenerateWorld " + (build != null ? "patched" : "missing") + ".");
             }
             catch (Exception ex)
             {

@@ -11,7 +11,7 @@ namespace UnityEngine
         public static float DeltaTime = 0.05f;
         internal static readonly List<Object> PendingDestroy = new List<Object>();
 
-        // One frame: Start, FixedUpdate, Update, LateUpdate, OnGUI; destroys due; keys; time.
+        // One frame: Start, FixedUpdate, Update, LateUpdate, cameras render, OnGUI; destroys due; keys; time.
         public static void Step()
         {
             Input.BeginFrame();
