@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 
 namespace BrisaVio
@@ -7,6 +9,31 @@ namespace BrisaVio
     internal static class Effects
     {
         private static int _done;
+
+        // Close Behind's remains as each level spawns, and Euclid Space's region shuffle before
+        // the world is built.
+        internal static void Apply(Harmony harmony)
+        {
+            try
+            {
+                MethodInfo levelSpawn = AccessTools.Method("M_Level:OnSpawn");
+                MethodInfo build = AccessTools.Method("WorldLoader:GenerateWorld");
+                if (levelSpawn == null || build == null)
+                {
+                    WKLog.Warn("Effects: M_Level.OnSpawn or WorldLoader.GenerateWorld not found.");
+                    return;
+                }
+                harmony.Patch(levelSpawn, postfix: new HarmonyMethod(typeof(Effects).GetMethod("SpawnRemains",
+                    BindingFlags.NonPublic | BindingFlags.Static)));
+                harmony.Patch(build, prefix: new HarmonyMethod(typeof(Effects).GetMethod("ShuffleRegionOrder",
+                    BindingFlags.NonPublic | BindingFlags.Static)));
+                WKLog.Info("Effects: patched M_Level.OnSpawn (Close Behind) and WorldLoader.GenerateWorld (Euclid Space).");
+            }
+            catch (Exception ex)
+            {
+                WKLog.Warn("Effects patch failed: " + ex.Message);
+            }
+        }
 
         // Starting items of the active bindings; false means "not ready yet, try again".
         internal static bool GrantItemsNow(ENT_Player player)
@@ -88,7 +115,7 @@ namespace BrisaVio
         }
 
         // Close Behind: a remains denizen lies 4 m behind the player, at the run's start and (a
-        // postfix on M_Level.OnSpawn, patched in Plugin.cs) as each level spawns.
+        // postfix on M_Level.OnSpawn, patched in Apply) as each level spawns.
         private static void SpawnRemains()
         {
             try
@@ -114,15 +141,15 @@ namespace BrisaVio
             }
         }
 
-        // Euclid Space: a prefix on WorldLoader.GenerateWorld (patched in Plugin.cs), so the
+        // Euclid Space: a prefix on WorldLoader.GenerateWorld (patched in Apply), so the
         // loader's regions are shuffled before the world is built from them.
         private static void ShuffleRegionOrder(object __instance)
         {
             try
             {
                 if (__instance == null || !BindingState.IsActive("evrovia_euclid_space")) return;
-                System.Reflection.FieldInfo field = __instance.GetType().GetField("regions",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                FieldInfo field = __instance.GetType().GetField("regions",
+                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 System.Collections.IList regions = field == null ? null : field.GetValue(__instance) as System.Collections.IList;
                 if (regions == null || regions.Count < 2) return;
                 string[] names = new string[regions.Count];

@@ -208,6 +208,7 @@ namespace BrisaVio
                 UnstablePatch.Apply(_harmony);
                 FragileScriptedDeathPatch.Apply(_harmony);
                 BadSupplyPatch.Apply(_harmony);
+                Effects.Apply(_harmony);
                 Logger.LogInfo("Effects: numeric values go through BuffContainer (F5 BUFF); assets via CL_AssetManager / WKAssetDatabase; spawning via spawn tables, wave zones and a manual fallback.");
                 SpecAudit.LogStartup();
                 try
@@ -304,18 +305,6 @@ namespace BrisaVio
                 // target means effects never begin, but loading continues.
                 _harmony.Patch(target, postfix: new HarmonyMethod(after));
                 Logger.LogInfo("Patched ENT_Player.Start for binding effects.");
-                // Effects' two other game hooks: Close Behind's remains as each level spawns, and
-                // Euclid Space's region shuffle before the world is built.
-                MethodInfo levelSpawn = AccessTools.Method("M_Level:OnSpawn");
-                MethodInfo build = AccessTools.Method("WorldLoader:GenerateWorld");
-                if (levelSpawn != null)
-                    _harmony.Patch(levelSpawn, postfix: new HarmonyMethod(typeof(Effects).GetMethod("SpawnRemains",
-                        BindingFlags.NonPublic | BindingFlags.Static)));
-                if (build != null)
-                    _harmony.Patch(build, prefix: new HarmonyMethod(typeof(Effects).GetMethod("ShuffleRegionOrder",
-                        BindingFlags.NonPublic | BindingFlags.Static)));
-                Logger.LogInfo("Effects hooks: M_Level.OnSpawn " + (levelSpawn != null ? "patched" : "missing")
-                    + ", WorldLoader.GenerateWorld " + (build != null ? "patched" : "missing") + ".");
             }
             catch (Exception ex)
             {
