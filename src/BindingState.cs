@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace BrisaVio
@@ -47,7 +48,15 @@ namespace BrisaVio
         // code as PickerSelectionPatch's, so selection and activation agree.
         private static void RefreshFromPicker(object __instance)
         {
-            PickerSelectionPatch.After(__instance);
+            try
+            {
+                List<string> ids = PickerSelectionPatch.ReadIds(__instance);
+                if (ids != null) SetIds(ids);
+            }
+            catch (Exception e)
+            {
+                WKLog.Warn("Bindings: picker read failed: " + e.Message);
+            }
         }
     }
 }

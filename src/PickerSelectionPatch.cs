@@ -81,52 +81,14 @@ namespace BrisaVio
         /// the picker's current selection each time, so a deselect drops its id without tracking
         /// what changed.
         /// </summary>
-        internal static void After(object __instance)
+        private static void After(object __instance)
         {
             try
             {
-                if (__instance == null || _selected == null || _findEntry == null || _entryId == null)
+                List<string> ids = ReadIds(__instance);
+                if (ids == null)
                 {
                     return;
-                }
-                IEnumerable selected = _selected.GetValue(__instance) as IEnumerable;
-                if (selected == null)
-                {
-                    return;
-                }
-                List<string> ids = new List<string>();
-                foreach (object trinket in selected)
-                {
-                    if (trinket == null)
-                    {
-                        continue;
-                    }
-                    object entry = _findEntry.Invoke(null, new object[] { trinket });
-                    // Trinkets the registry does not know are matched against BindingDefs by
-                    // title, ignoring case, and the first match wins. A trinket with no title or
-                    // no match adds nothing.
-                    if (entry == null)
-                    {
-                        FieldInfo titleField = trinket.GetType().GetField("title", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                        string title = titleField == null ? null : titleField.GetValue(trinket) as string;
-                        if (!string.IsNullOrEmpty(title))
-                        {
-                            for (int d = 0; d < BindingDefs.All.Length; d++)
-                            {
-                                if (string.Equals(BindingDefs.All[d].Title, title, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    ids.Add(BindingDefs.All[d].Id);
-                                    break;
-                                }
-                            }
-                        }
-                        continue;
-                    }
-                    string id = _entryId.GetValue(entry) as string;
-                    if (!string.IsNullOrEmpty(id))
-                    {
-                        ids.Add(id);
-                    }
                 }
                 // Replaces the active ids with this list, which is empty when nothing is selected.
                 // Ids are not de-duplicated here.
@@ -137,6 +99,58 @@ namespace BrisaVio
             {
                 WKLog.Warn("Selection: read failed: " + e.Message);
             }
+        }
+
+        /// <summary>
+        /// The ids of the picker's current selection, also read by BindingState; null when the
+        /// picker or the members it needs are missing.
+        /// </summary>
+        internal static List<string> ReadIds(object picker)
+        {
+            if (picker == null || _selected == null || _findEntry == null || _entryId == null)
+            {
+                return null;
+            }
+            IEnumerable selected = _selected.GetValue(picker) as IEnumerable;
+            if (selected == null)
+            {
+                return null;
+            }
+            List<string> ids = new List<string>();
+            foreach (object trinket in selected)
+            {
+                if (trinket == null)
+                {
+                    continue;
+                }
+                object entry = _findEntry.Invoke(null, new object[] { trinket });
+                // Trinkets the registry does not know are matched against BindingDefs by
+                // title, ignoring case, and the first match wins. A trinket with no title or
+                // no match adds nothing.
+                if (entry == null)
+                {
+                    FieldInfo titleField = trinket.GetType().GetField("title", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    string title = titleField == null ? null : titleField.GetValue(trinket) as string;
+                    if (!string.IsNullOrEmpty(title))
+                    {
+                        for (int d = 0; d < BindingDefs.All.Length; d++)
+                        {
+                            if (string.Equals(BindingDefs.All[d].Title, title, StringComparison.OrdinalIgnoreCase))
+                            {
+                                ids.Add(BindingDefs.All[d].Id);
+                                break;
+                            }
+                        }
+                    }
+                    continue;
+                }
+                string id = _entryId.GetValue(entry) as string;
+                if (!string.IsNullOrEmpty(id))
+                {
+                    ids.Add(id);
+                }
+            }
+            return ids;
         }
     }
 }
