@@ -8,7 +8,7 @@ public static partial class GameHost
     public static UI_TrinketPicker Picker;
 
     // The menu: the asset database, the game manager with its world loader, the gamemode and the trinket picker,
-    // which offers every trinket loaded (the database's and any registered at run time).
+    // which offers the database's trinkets (mods add their own to it).
     public static void BuildMenu()
     {
         WKAssetDatabase db = CL_AssetManager.GetFullCombinedAssetDatabase();
@@ -29,9 +29,7 @@ public static partial class GameHost
             Picker.gamemode = mode;
         }
         CL_GameManager.gMan.gamemode = Picker.gamemode;
-        List<Trinket> offered = new List<Trinket>(db.trinketAssets);
-        offered.AddRange(Resources.FindObjectsOfTypeAll<Trinket>());
-        foreach (Trinket t in offered) if (!Picker.trinkets.Contains(t)) Picker.trinkets.Add(t);
+        foreach (Trinket t in db.trinketAssets) if (!Picker.trinkets.Contains(t)) Picker.trinkets.Add(t);
     }
 
     public static List<string> LevelNames()
