@@ -208,6 +208,9 @@ public partial class ENT_Player : GameEntity
 
     public bool IsGrounded() { return grounded; }
 
+    // The flag asks for a fresh ground check; the stand-in's ground state is always fresh.
+    public bool IsGrounded(bool recheck) { return grounded; }
+
     public void Teleport(Vector3 position) { transform.position = position; velocity = Vector3.zero; }
 
     public void AddPerk(Perk perk)
