@@ -58,6 +58,7 @@ public static partial class CL_AssetManager
         HandItem_Buff injector = Hand<HandItem_Buff>("Injector");
         injector.buff = new BuffContainer("injector", new[] { "addSpeed" }, new[] { 0.25f }, 20f);
         AddItem("Item_Injector", "Injector", "Medical", injector);
+        AddItem("Item_Roach", "Roach", "Currency", Hand<HandItem>("Roach"));
         AddBindingsAItems();
 
         Perk grip = AddPerk("perk_grip", "Grip Strength");
