@@ -79,6 +79,10 @@ namespace BrisaVio
         /// </summary>
         internal static void SwapItemData()
         {
+            // Once a run: the StartFreshGamemode prefix may have swapped already, and a second
+            // swap would undo the first. The pristine visuals are taken before the first swap.
+            if (Originals.Count > 0) return;
+            CapturePristineVisuals();
             int swapped = 0;
             int groups = 0;
 
@@ -290,8 +294,8 @@ namespace BrisaVio
         }
 
         /// <summary>
-        /// Order matters here. Preload builds the group index. Pristine visuals must be captured
-        /// before SwapItemData writes other members' visuals into the shared item data. Otherwise
+        /// Order matters here. Preload builds the group index. SwapItemData captures the pristine
+        /// visuals before it writes other members' visuals into the shared item data. Otherwise
         /// later donor lookups would read already swapped values.
         /// </summary>
         internal void Begin(ENT_Player player)
@@ -302,7 +306,6 @@ namespace BrisaVio
             if (_active)
             {
                 PreloadAllGroups();
-                CapturePristineVisuals();
                 SwapItemData();
             }
         }
@@ -1562,6 +1565,9 @@ namespace BrisaVio
             if (pool.Count == 0) return false;
 
             Visual target = VisualFrom(item.gameObject);
+            // The item's own look is kept as its first-seen one before any change, so the scene
+            // passes take donors from the original looks.
+            if (!Snapshots.ContainsKey(item.gameObject)) Snapshots[item.gameObject] = SnapFrom(item.gameObject);
             Sprite beforeSprite = target.Sprites.Count == 0 || target.Sprites[0] == null ? null : target.Sprites[0].sprite;
             Mesh beforeMesh = target.Filters.Count == 0 || target.Filters[0] == null ? null : target.Filters[0].sharedMesh;
             Texture beforeTex = target.Meshes.Count == 0 || target.Meshes[0] == null || target.Meshes[0].sharedMaterial == null ? null : target.Meshes[0].sharedMaterial.mainTexture;

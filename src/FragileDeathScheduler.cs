@@ -22,6 +22,8 @@ namespace BrisaVio
 
 		private void Update()
 		{
+			// A death pending when its run ends is dropped.
+			if (!RunContext.InRun) _at = -1f;
 			if (_at < 0f || Time.unscaledTime < _at) return;
 			_at = -1f;
 			FragileScriptedDeathPatch.Kill("level");

@@ -28,9 +28,10 @@ namespace BrisaVio
 			{
 				if (!RunContext.InRun)
 				{
-					// The per-run flag resets only outside a run with nothing pending, so the next
-					// run can kill again.
-					if (_at < 0f) _killedThisRun = false;
+					// Outside a run a pending death is dropped and the per-run flag resets, so the
+					// next run starts untouched and can kill again.
+					_at = -1f;
+					_killedThisRun = false;
 					return;
 				}
 

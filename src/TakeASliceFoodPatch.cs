@@ -69,11 +69,11 @@ namespace BrisaVio
 
                 // Mass entities are recognised by their object name.
                 int buffed = 0;
-                // FindObjectsOfTypeAll also returns inactive objects.
+                // FindObjectsOfTypeAll also returns inactive objects, and prefabs, which are in no scene.
                 foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(typeof(GameEntity)))
                 {
                     GameEntity e = o as GameEntity;
-                    if (e == null) continue;
+                    if (e == null || !e.gameObject.scene.IsValid()) continue;
                     string n = e.gameObject.name.ToLowerInvariant();
                     if (n.Contains("mass") || n.Contains("deathfloor") || n.Contains("face") || n.Contains("hunter"))
                     { BuffService.Apply(e, "evrovia_take_a_slice_food", new[] { "massSpeedMult" }, new[] { mult }, 99999f); buffed++; }

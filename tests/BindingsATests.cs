@@ -44,8 +44,10 @@ public class BindingsATests
         Harness.Fresh();
         string spawn = Harness.Run("pick evrovia_delusions", "start", "spawn Item_Beans", "spawn Item_Injector", "wait 0.5", "state");
         Assert.Contains("Item_Beans(Clone) (looks like Item_Milk), Item_Injector(Clone) (looks like Item_Food_Bar)", spawn);
-        string pass = Harness.Run("level M1_Silos_Climb", "wait 0.5");
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(spawn, "item visuals swapped for"));
+        string pass = Harness.Run("level M1_Silos_Climb", "wait 0.5", "state");
         Assert.Contains("Delusions: 2 item(s) in 1 group(s) [g6:2], replaced 4 model part(s).", pass);
+        Assert.Contains("Item_Injector(Clone) (looks like Item_Food_Bar), Prop_Box, Item_Piton, Item_Food_Bar (looks like Item_Injector)", pass);
         string pickup = Harness.Run("use Food_Bar", "state");
         Assert.Contains("Delusions: pickup 'food_bar' -> 'injector' (model + hand + icon + function).", pickup);
         Assert.Contains("bag: Injector", pickup);

@@ -1,4 +1,3 @@
-using UnityEngine;
 using Xunit;
 
 public class BuffTests
@@ -27,12 +26,11 @@ public class BuffTests
         Harness.Fresh();
         string log = Harness.Run("pick evrovia_take_a_slice", "start", "spawn Denizen_DeathFloor",
             "spawn Item_Food_Bar", "use Item_Food_Bar", "spawn Item_Beans", "use Item_Beans", "state");
+        Assert.Contains("Take A Slice: food #2, massSpeedMult +0.02 on 1 mass entity(ies).", log);
         Assert.Contains("mass: Denizen_DeathFloor(Clone)  speed 0.51  buffs: evrovia_take_a_slice_food[massSpeedMult+0.02 ", log);
         log = Harness.Run("level M1_Breakroom", "wait 5.1", "state");
         Assert.Contains("Take A Slice: breakroom entered, mass speed reset on 1 form(s).", log);
         Assert.Contains("mass: Denizen_DeathFloor(Clone)  speed 0.5  buffs: none", log);
-        // The meals also buffed the catalogue's prefabs (see the report); later tests get them clean.
-        foreach (GameEntity e in Resources.FindObjectsOfTypeAll<GameEntity>()) e.RemoveBuff("evrovia_take_a_slice_food");
     }
 
     // A phage's bite infects; with Infected an injector clears the infection and keeps its own buff.

@@ -56,5 +56,8 @@ public class TimerTests
         log = Harness.Run("start", "spawn Denizen_Mother", "wait 2", "end");
         Assert.Contains("Fragile: scripted death triggered (mother).", log);
         Assert.Contains("Player died (fragile).", log);
+        // A death pending when its run ends is dropped: the next run, without Fragile, lives.
+        log = Harness.Run("start", "level M3_Hotzone", "end", "unpick evrovia_fragile", "start", "wait 2");
+        Assert.DoesNotContain("Player died", log);
     }
 }
