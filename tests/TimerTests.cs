@@ -41,7 +41,7 @@ public class TimerTests
         Assert.Matches(@"player: health 9\d[.\d]*/100", log);
     }
 
-    // Fragile: entering the hot zone kills (level killer, schedulers); the Mother's scripted kill fires too.
+    // Fragile: entering the hot zone kills (level killer, schedulers); the Mother's, a heater's and a failure zone's scripted kills fire too.
     [Fact]
     public void FragileDiesInTheHotZoneAndOnScriptedDeaths()
     {
@@ -56,6 +56,8 @@ public class TimerTests
         log = Harness.Run("start", "spawn Denizen_Mother", "wait 2", "end");
         Assert.Contains("Fragile: scripted death triggered (mother).", log);
         Assert.Contains("Player died (fragile).", log);
+        Assert.Contains("Fragile: scripted death triggered (hot zone).", Harness.Run("start", "level M3_Lambda_Labs", "hold W 2"));
+        Assert.Contains("Fragile: scripted death triggered (zone Zone_Trough_Failure).", Harness.Run("start", "level M2_Pipeworks_Trough", "hold W 1.2"));
         // A death pending when its run ends is dropped: the next run, without Fragile, lives.
         log = Harness.Run("start", "level M3_Hotzone", "end", "unpick evrovia_fragile", "start", "wait 2");
         Assert.DoesNotContain("Player died", log);

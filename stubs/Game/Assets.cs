@@ -111,12 +111,13 @@ public static partial class CL_AssetManager
         Child(l, "Upgrade_Console", new Vector3(-3f, 0f, 3f)).AddComponent<UT_PerkGiver>().perks.Add(grip);
         l = Level("M2_Pipeworks_Trough", false, trough);
         Prop(l, "Prop_Crate", 3f, 2f); Put(l, "Item_Beans", 1f, 2f); Put(l, "Denizen_DeathFloor", 0f, -35f); // the Mass down the trough
+        // Ahead of the spawn point: a walk of about 1 s (hold W) reaches it.
+        Child(l, "Zone_Trough_Failure", new Vector3(0f, 1f, 8f)).AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 4f);
+        l.transform.Find("Zone_Trough_Failure").gameObject.AddComponent<UT_EventZone>();
         l = Level("M3_Lambda_Labs", false, lambda);
         Put(l, "Item_Hammer", 1f, 2f); Put(l, "Denizen_Bloodbug", 0f, 10f);
-        l = Level("M3_Hotzone", false, hot);
-        Child(l, "Heater", new Vector3(12f, 0f, 12f)).AddComponent<UT_Heater>();
-        Child(l, "Zone_Hotzone_Failure", new Vector3(0f, 1f, -15f)).AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 4f);
-        l.transform.Find("Zone_Hotzone_Failure").gameObject.AddComponent<UT_EventZone>();
+        Child(l, "Heater", new Vector3(0f, 0f, 14f)).AddComponent<UT_Heater>(); // in reach after about 1.5 s of walking
+        Level("M3_Hotzone", false, hot);
     }
 
     static partial void AddBindingsAItems();

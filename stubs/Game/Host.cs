@@ -46,11 +46,11 @@ public static partial class GameHost
         return names;
     }
 
-    // A fresh run (a run still going ends first); the player's Start runs on the next frame.
+    // A fresh run (what the last run left, alive or after a death, goes first); the player's Start runs on the next frame.
     public static void StartRun()
     {
         if (Picker == null) BuildMenu();
-        if (ENT_Player.GetPlayer() != null) EndRun();
+        EndRun();
         Picker.gamemode.StartFreshGamemode();
     }
 
@@ -151,6 +151,10 @@ public static partial class GameHost
             bool thing = m is Item_Object || m is CL_Prop || (m is GameEntity && !(m is ENT_Player));
             string shown = thing ? m.name + Look(m) : null;
             if (thing && !world.Contains(shown)) world.Add(shown);
+        }
+        foreach (UT_EventZone z in Object.FindObjectsOfType<UT_EventZone>())
+        {
+            if (z.triggered > 0) sb.AppendLine("zone: " + z.name + " entered " + z.triggered + " time(s)");
         }
         DescribeMasses(sb);
         DescribeView(sb);
