@@ -781,6 +781,7 @@ namespace BrisaVio
                 {
                     Component added = target.Root.AddComponent(src.GetType());
                     Collider col = added as Collider;
+                    if (col != null) target.Colliders.Add(col);
                     if (col != null && CopyGeometry(col, src)) copied++;
                 }
                 catch { }
@@ -1104,7 +1105,8 @@ namespace BrisaVio
                 string donorKey = Key(ItemName(donor));
 
                 // Fingerprints the item's asset before and after applying. Equal non-zero values
-                // mean the asset field ended up the same, and the next candidate is tried.
+                // mean the asset field ended up the same, and the next candidate is tried. A
+                // visual-only target never has its asset written, so it is not compared.
                 int donorFp = VisualFingerprint(AssetField == null ? null : AssetField.GetValue(item.itemData) as Item_Object);
                 bool targetIsFloppy = IsFloppyGroup(groupIndex);
                 bool targetIsRoach = IsRoachGroup(groupIndex);
@@ -1114,7 +1116,7 @@ namespace BrisaVio
                 ApplyPickupVisuals(item, donor, targetVisualOnly, targetIsRoach);
 
                 int appliedFp = VisualFingerprint(AssetField == null ? null : AssetField.GetValue(item.itemData) as Item_Object);
-                bool sameAsOriginal = donorFp != 0 && appliedFp != 0 && donorFp == appliedFp;
+                bool sameAsOriginal = !targetVisualOnly && donorFp != 0 && appliedFp != 0 && donorFp == appliedFp;
 
                 if (!sameAsOriginal)
                 {

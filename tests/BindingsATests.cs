@@ -55,6 +55,8 @@ public class BindingsATests
         Assert.Contains("Delusions: held 'injector' -> 'food_bar'.", held);
         Assert.Matches(@"sounds: .*eat 1\r?\n", held);
         Assert.Contains("buffs: none", held);
+        Assert.Contains("Delusions: pickup 'floppy_t1' -> 'floppy_t2' (visual only, floppy effect kept).",
+            Harness.Run("spawn Item_Floppy_T1", "wait 0.5", "use Floppy_T1"));
     }
 
     // Myopia: the view blurs; holding F clears it and drains health (never below 1); 10 s arm a blink that

@@ -79,6 +79,8 @@ public static partial class CL_AssetManager
     static partial void AddBindingsAItems()
     {
         AddItem("Item_Milk", "Milk", "Food", Food("Milk", 10f));
+        AddItem("Item_Floppy_T1", "Floppy Disk", "Floppy", Hand<HandItem>("Floppy_T1"));
+        AddItem("Item_Floppy_T2", "Floppy Disk", "Floppy", Hand<HandItem>("Floppy_T2"));
         HandItem_BlinkEye eye = Hand<HandItem_BlinkEye>("BlinkEye");
         eye.blinkTargetEffect = Child(eye.gameObject, "BlinkTarget_Particles", Vector3.zero).AddComponent<ParticleSystem>();
         eye.blinkTargetLamp = Child(eye.gameObject, "BlinkTarget_Lamp", Vector3.zero).AddComponent<CL_Lamp>();
