@@ -88,7 +88,7 @@ namespace BrisaVio
         {
             try
             {
-                if (_level <= 0.001f || source == null || destination == null)
+                if (_level <= 0.001f || source == null)
                 {
                     Graphics.Blit(source, destination);
                     return;

@@ -15,19 +15,24 @@ namespace UnityEngine
         // The detail across the screen in the last frame this camera rendered, after its image effects.
         public int renderedSharpWidth;
 
-        // After LateUpdate: each enabled camera renders a full-screen image and hands it through its enabled image effects in order.
+        // Where a blit with no destination draws: the screen, while a camera's last image effect runs.
+        internal static RenderTexture screen;
+
+        // After LateUpdate: each enabled camera renders a full-screen image and hands it through its enabled image effects in order;
+        // the last one draws to the screen, so, as in Unity, it is given no destination.
         internal static void RenderAll()
         {
             foreach (Object o in Live.ToArray())
             {
                 if (!(o is Camera c) || c.destroyed || !c.isActiveAndEnabled) continue;
                 RenderTexture image = RenderTexture.GetTemporary(Screen.width, Screen.height, 24);
-                foreach (MonoBehaviour b in c.GetComponents<MonoBehaviour>())
+                MonoBehaviour[] effects = System.Array.FindAll(c.GetComponents<MonoBehaviour>(), b => b.isActiveAndEnabled && OnRenderImage(b) != null);
+                for (int i = 0; i < effects.Length; i++)
                 {
-                    MethodInfo m = b.isActiveAndEnabled ? b.GetType().GetMethod("OnRenderImage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) : null;
-                    if (m == null) continue;
                     RenderTexture next = RenderTexture.GetTemporary(Screen.width, Screen.height, 24);
-                    m.Invoke(b, new object[] { image, next });
+                    screen = i == effects.Length - 1 ? next : null;
+                    OnRenderImage(effects[i]).Invoke(effects[i], new object[] { image, screen == null ? next : null });
+                    screen = null;
                     RenderTexture.ReleaseTemporary(image);
                     image = next;
                 }
@@ -35,5 +40,7 @@ namespace UnityEngine
                 RenderTexture.ReleaseTemporary(image);
             }
         }
+
+        static MethodInfo OnRenderImage(MonoBehaviour b) { return b.GetType().GetMethod("OnRenderImage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic); }
     }
 }

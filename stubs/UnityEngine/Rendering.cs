@@ -186,7 +186,7 @@ namespace UnityEngine
 
     public static partial class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { if (source != null && dest != null) dest.sharpWidth = Mathf.Min(dest.width, source is RenderTexture r ? r.sharpWidth : source.width); }
+        public static void Blit(Texture source, RenderTexture dest) { dest = dest ?? Camera.screen; if (source != null && dest != null) dest.sharpWidth = Mathf.Min(dest.width, source is RenderTexture r ? r.sharpWidth : source.width); }
     }
 
     public partial class AudioClip : Object
