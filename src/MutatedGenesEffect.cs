@@ -36,8 +36,8 @@ namespace BrisaVio
 
         internal void End()
         {
-            _player = null;
             RemoveCurrent();
+            _player = null;
         }
 
         private void Update()

@@ -17,7 +17,8 @@ public class BindingsBTests
         Assert.Contains("Player let go of Handhold_B (nerotmesis).", log);
     }
 
-    // Mutated Genes: in the breakroom (it has an upgrade console) a random perk every 30 s, the previous one removed.
+    // Mutated Genes: in the breakroom (it has an upgrade console) a random perk every 30 s, the previous one removed;
+    // the run's end removes the last.
     [Fact]
     public void MutatedGenesSwapsPerksInTheBreakroom()
     {
@@ -29,6 +30,9 @@ public class BindingsBTests
         Assert.Matches(one, first);
         Assert.Matches(one, second);
         Assert.NotEqual(Regex.Match(first, rolled).Groups[1].Value, Regex.Match(second, rolled).Groups[1].Value);
+        ENT_Player player = ENT_Player.GetPlayer();
+        Harness.Run("end");
+        Assert.Empty(player.perks);
     }
 
     // Unstable: handholds become yellow and breakable; held 6 s, one breaks, drops the player and disappears.
