@@ -55,12 +55,16 @@ namespace BrisaVio
 
 				bool safe = MassForms.InSafeArea();
 
-				// Keep every form at 3×.
+				// Keep every form at 3×, and paused while the pause holds, so a form that appears
+				// in the safe area is paused too.
 				for (int i = 0; i < _forms.Count; i++)
+				{
 					MassForms.ApplySpeed(_forms[i], 3f);
+					if (_paused && safe) MassForms.SetPaused(_forms[i], true);
+				}
 
-				// Speed is reapplied on every check, but pause calls go out only when the safe
-				// state flips.
+				// Speed is reapplied on every check; the pause is logged, and lifted, only when the
+				// safe state flips.
 				if (safe == _paused) return;
 
 				_paused = safe;

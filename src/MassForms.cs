@@ -577,11 +577,9 @@ namespace BrisaVio
             try
             {
                 System.Collections.IList database = VanillaAssets.Denizens();
-                // A null database ends the search here. An exception inside the database loop
-                // instead falls through to the loaded-asset steps below.
-                if (database == null)
-                    return null;
-                for (int i = 0; i < database.Count; i++)
+                // A null database, like an exception inside the database loop, falls through to
+                // the loaded-asset steps below.
+                for (int i = 0; database != null && i < database.Count; i++)
                 {
                     GameObject gameObject = VanillaAssets.AsGameObject(database[i]);
                     if (gameObject == null) continue;

@@ -130,6 +130,9 @@ namespace BrisaVio
                 {
                     object trinket = PendingFallback[i];
                     if (trinket == null) { continue; }
+                    // Taken off the queue before it is activated, so a throw further on never
+                    // activates it again.
+                    PendingFallback[i] = null;
                     activate.Invoke(trinket, new object[] { 1f });
                     if (titles.Length > 0) { titles.Append(", "); }
                     titles.Append(TitleOf(trinket));
