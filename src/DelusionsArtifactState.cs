@@ -84,10 +84,10 @@ namespace BrisaVio
                     if (name.Contains("cooldown") || name.Contains("rechargestart") || name.Contains("nextuse") || name.Contains("lastuse") || name.Contains("nexthit")) { SetNumber(module, field, 0f); }
                     else if (name == "charge" || name == "uses" || name == "currentcharge" || name == "currentuses")
                     {
-                        // Builds the max field name from the lowercased name, so "charge" looks up
-                        // "maxCharge" and "currentuses" looks up "maxCurrentuses". Field lookup is
+                        // Builds the max field name from the field's own name, so "charge" looks up
+                        // "maxCharge" and "currentUses" looks up "maxCurrentUses". Field lookup is
                         // case-sensitive.
-                        FieldInfo max = type.GetField("max" + char.ToUpperInvariant(name[0]) + name.Substring(1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                        FieldInfo max = type.GetField("max" + char.ToUpperInvariant(field.Name[0]) + field.Name.Substring(1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                         // The max value is copied as is. A type mismatch throws, and the catch
                         // below then skips this module's remaining fields.
                         if (max != null) { object maximum = max.GetValue(module); field.SetValue(module, maximum); }

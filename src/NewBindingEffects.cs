@@ -151,7 +151,8 @@ namespace BrisaVio
                 Item item = HandItemAt(__instance, handID);
                 if (item == null || IsTrinket(item)) return true;
 
-                bool denied = !item.pocketable || !CanPocket(__instance, item);
+                // Weapons and tools fall under the weapon limit, not the pocket rule.
+                bool denied = !IsWeaponOrTool(item) && (!item.pocketable || !CanPocket(__instance, item));
                 if (denied)
                 {
                     // The item is placed in the world before being cleared from the hand. A
