@@ -30,8 +30,9 @@ namespace UnityEngine
                 for (int i = 0; i < effects.Length; i++)
                 {
                     RenderTexture next = RenderTexture.GetTemporary(Screen.width, Screen.height, 24);
-                    screen = i == effects.Length - 1 ? next : null;
-                    OnRenderImage(effects[i]).Invoke(effects[i], new object[] { image, screen == null ? next : null });
+                    bool last = i == effects.Length - 1;
+                    screen = last ? next : null;
+                    OnRenderImage(effects[i]).Invoke(effects[i], new object[] { image, last ? null : next });
                     screen = null;
                     RenderTexture.ReleaseTemporary(image);
                     image = next;
