@@ -126,18 +126,18 @@ namespace BrisaVio
             _huntedResolved = true;
             try
             {
-                Type module = AccessTools.TypeByName("PerkModule_Hunted");
-                if (module == null)
+                Type moduleType = AccessTools.TypeByName("PerkModule_Hunted");
+                if (moduleType == null)
                     return null;
 
                 UnityEngine.Object[] containers =
-                    Resources.FindObjectsOfTypeAll(module);
+                    Resources.FindObjectsOfTypeAll(moduleType);
                 // The first pass covers modules that exist as loaded Unity objects. The second
                 // pass covers modules held as plain objects inside each perk's "perkModules" or
                 // "modules" list.
                 for (int index = 0; index < containers.Length; index++)
                 {
-                    GameObject prefab = ReadHuntEntity(containers[index], module);
+                    GameObject prefab = ReadHuntEntity(containers[index], moduleType);
                     if (prefab != null)
                         return RememberHunted(prefab);
                 }
@@ -160,9 +160,9 @@ namespace BrisaVio
                     {
                         object candidate = modules[m];
                         // The type must match exactly; subclasses of the module type are skipped.
-                        if (candidate != null && candidate.GetType() == module)
+                        if (candidate != null && candidate.GetType() == moduleType)
                         {
-                            GameObject prefab = ReadHuntEntity(candidate, module);
+                            GameObject prefab = ReadHuntEntity(candidate, moduleType);
                             if (prefab != null) return RememberHunted(prefab);
                         }
                     }
@@ -572,7 +572,7 @@ namespace BrisaVio
         // One resolver, used everywhere a form is needed. The denizen database first,
         // then loaded DEN_DeathFloor prefabs for the Mass, then any loaded prefab whose
         // name matches and which carries a Denizen. Every step is guarded.
-        internal static GameObject FindDenizenPrefab(string contains)
+        internal static GameObject FindDenizenPrefab(string keyword)
         {
             try
             {
@@ -583,10 +583,10 @@ namespace BrisaVio
                 {
                     GameObject gameObject = VanillaAssets.AsGameObject(database[i]);
                     if (gameObject == null) continue;
-                    // Only the name is lowered, so `contains` must be given in lower case to
+                    // Only the name is lowered, so `keyword` must be given in lower case to
                     // match.
                     string lower = gameObject.name.ToLowerInvariant();
-                    if (lower.Contains(contains))
+                    if (lower.Contains(keyword))
                         return gameObject;
                 }
             }
@@ -595,7 +595,7 @@ namespace BrisaVio
             try
             {
                 // A Mass is a DEN_DeathFloor; one outside any scene is a prefab.
-                if (contains.Contains("deathfloor") || contains.Contains("mass"))
+                if (keyword.Contains("deathfloor") || keyword.Contains("mass"))
                 {
                     Type deathFloor = AccessTools.TypeByName("DEN_DeathFloor");
                     if (deathFloor != null)
@@ -626,13 +626,13 @@ namespace BrisaVio
                     if (gameObject == null) continue;
                     if (gameObject.scene.IsValid()) continue;
                     string lower = gameObject.name.ToLowerInvariant();
-                    if (!lower.Contains(contains)) continue;
+                    if (!lower.Contains(keyword)) continue;
                     // A name match counts only when a Denizen is somewhere in the hierarchy,
                     // inactive parts included.
                     if (gameObject.GetComponentInChildren(typeof(Denizen), true) == null)
                         continue;
                     if (LoggedResolutions.Add("prefab:" + gameObject.name))
-                        WKLog.Info("MassForms: '" + contains + "' resolved from loaded "
+                        WKLog.Info("MassForms: '" + keyword + "' resolved from loaded "
                             + "prefab " + gameObject.name + ".");
                     return gameObject;
                 }
@@ -648,8 +648,7 @@ namespace BrisaVio
             if (BindingState.IsActive("evrovia_face_to_face")) limit = Mathf.Min(limit, 30f);
             if (BindingState.IsActive("evrovia_run_away")) limit = Mathf.Min(limit, 25f);
             if (BindingState.IsActive("evrovia_trinity")) limit = Mathf.Min(limit, 20f);
-            // The smallest limit wins. With Face To Face and Trinity both active, the limit is 20
-            // m.
+            // The smallest limit wins. With Face To Face and Trinity both active, the limit is 20 m.
             return limit == float.MaxValue ? -1f : limit;
         }
 
@@ -688,7 +687,7 @@ namespace BrisaVio
                     target = hit.point + Vector3.up * 0.2f;
 
                 mass.transform.position = target;
-                WKLog.Info("Mass " + mass.GetType().Name + " pulled back to " + limit
+                WKLog.Info("Mass " + typeName + " pulled back to " + limit
                     + "m (was " + distance.ToString("0") + "m).");
             }
         }
@@ -852,9 +851,9 @@ namespace BrisaVio
             {
                 Type type = level.GetType();
                 // Only public fields are read here.
-                FieldInfo flag = type.GetField("safeArea");
-                if (flag != null && flag.FieldType == typeof(bool)
-                    && (bool)flag.GetValue(level))
+                FieldInfo safeAreaField = type.GetField("safeArea");
+                if (safeAreaField != null && safeAreaField.FieldType == typeof(bool)
+                    && (bool)safeAreaField.GetValue(level))
                     return true;
 
                 FieldInfo nameField = type.GetField("levelName");

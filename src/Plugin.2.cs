@@ -652,9 +652,9 @@ namespace BrisaVio
 
         private static object _database;
         private static Type _databaseType;
-        private static FieldInfo _trinkets;
-        private static FieldInfo _perks;
-        private static FieldInfo _items;
+        private static FieldInfo _trinketsField;
+        private static FieldInfo _perksField;
+        private static FieldInfo _itemsField;
 
         internal static void ResetGrants()
         {
@@ -681,10 +681,10 @@ namespace BrisaVio
                 if (getter == null || _databaseType == null) { WKLog.Warn("VanillaAssets: database accessor missing."); return false; }
                 _database = getter.Invoke(null, null);
                 if (_database == null) { return false; }
-                _trinkets = Field("trinketAssets");
-                _perks = Field("perkAssets");
-                _items = Field("itemPrefabs");
-                WKLog.Info("VanillaAssets: trinkets=" + Count(_trinkets) + " perks=" + Count(_perks) + " items=" + Count(_items));
+                _trinketsField = Field("trinketAssets");
+                _perksField = Field("perkAssets");
+                _itemsField = Field("itemPrefabs");
+                WKLog.Info("VanillaAssets: trinkets=" + Count(_trinketsField) + " perks=" + Count(_perksField) + " items=" + Count(_itemsField));
                 return true;
             }
             catch (Exception ex)
@@ -708,19 +708,19 @@ namespace BrisaVio
         internal static IList Trinkets()
         {
             if (!Resolve()) { return null; }
-            return _trinkets.GetValue(_database) as IList;
+            return _trinketsField.GetValue(_database) as IList;
         }
 
         internal static IList Perks()
         {
             if (!Resolve()) { return null; }
-            return _perks.GetValue(_database) as IList;
+            return _perksField.GetValue(_database) as IList;
         }
 
         internal static IList Items()
         {
             if (!Resolve()) { return null; }
-            return _items.GetValue(_database) as IList;
+            return _itemsField.GetValue(_database) as IList;
         }
 
         /// <summary>

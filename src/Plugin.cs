@@ -179,7 +179,7 @@ namespace BrisaVio
                 _harmony = new Harmony("evrovia.bindings");
                 BindingState.Init();
                 RegisterAll();
-                PatchInputPicker();
+                PatchTrinketPicker();
                 PickerSelectionPatch.Apply(_harmony);
                 PatchPlayerStart();
                 PatchPlayerDestroy();
@@ -334,7 +334,7 @@ namespace BrisaVio
             }
         }
 
-        private void PatchInputPicker()
+        private void PatchTrinketPicker()
         {
             try
             {
