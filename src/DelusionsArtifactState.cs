@@ -87,10 +87,10 @@ namespace BrisaVio
                         // Builds the max field name from the field's own name, so "charge" looks up
                         // "maxCharge" and "currentUses" looks up "maxCurrentUses". Field lookup is
                         // case-sensitive.
-                        FieldInfo max = type.GetField("max" + char.ToUpperInvariant(field.Name[0]) + field.Name.Substring(1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                        FieldInfo maxField = type.GetField("max" + char.ToUpperInvariant(field.Name[0]) + field.Name.Substring(1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                         // The max value is copied as is. A type mismatch throws, and the catch
                         // below then skips this module's remaining fields.
-                        if (max != null) { object maximum = max.GetValue(module); field.SetValue(module, maximum); }
+                        if (maxField != null) { field.SetValue(module, maxField.GetValue(module)); }
                     }
                 }
             }

@@ -1013,9 +1013,9 @@ namespace BrisaVio
             string avoidGroup;
             LastDonorByGroup.TryGetValue(groupIndex, out avoidGroup);
 
-            int before = RuntimeHelpers.GetHashCode(item);
+            int itemHash = RuntimeHelpers.GetHashCode(item);
             string avoidItem;
-            LastDonorByItem.TryGetValue(before, out avoidItem);
+            LastDonorByItem.TryGetValue(itemHash, out avoidItem);
 
             // Format is "g:" plus itemGUID when one is set. Otherwise it is "k:" plus key, "#" and
             // the identity hash, for example "k:rebar#12345". The identity hash only holds for
@@ -1051,25 +1051,25 @@ namespace BrisaVio
 
             for (int i = 0; i < pool.Count; i++)
             {
-                Item_Object cand = pool[i];
-                if (cand == null) continue;
-                string ck = Key(ItemName(cand));
-                if (string.IsNullOrEmpty(ck) || selfKeys.Contains(ck)) continue;
+                Item_Object candidate = pool[i];
+                if (candidate == null) continue;
+                string candidateKey = Key(ItemName(candidate));
+                if (string.IsNullOrEmpty(candidateKey) || selfKeys.Contains(candidateKey)) continue;
 
                 ItemVisual pristineCand;
                 // A member whose pristine asset looks identical to the item's current asset would
                 // give no visible change, so it is skipped.
-                if (Pristine.TryGetValue(ck, out pristineCand)
+                if (Pristine.TryGetValue(candidateKey, out pristineCand)
                     && origFingerprint != 0
                     && VisualFingerprint(pristineCand.Asset) == origFingerprint)
                 {
                     continue;
                 }
-                if (string.Equals(ck, avoidDonor, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(ck, avoidGroup, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(ck, avoidItem, StringComparison.OrdinalIgnoreCase)
-                    || seen.Contains(ck)) continue;
-                candidates.Add(cand);
+                if (string.Equals(candidateKey, avoidDonor, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(candidateKey, avoidGroup, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(candidateKey, avoidItem, StringComparison.OrdinalIgnoreCase)
+                    || seen.Contains(candidateKey)) continue;
+                candidates.Add(candidate);
             }
 
             // Every member already seen: start the history over.
@@ -1078,12 +1078,12 @@ namespace BrisaVio
                 seen.Clear();
                 for (int i = 0; i < pool.Count; i++)
                 {
-                    Item_Object cand = pool[i];
-                    if (cand == null) continue;
-                    string ck = Key(ItemName(cand));
-                    if (string.IsNullOrEmpty(ck) || string.Equals(ck, avoidDonor, StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(ck, avoidGroup, StringComparison.OrdinalIgnoreCase)) continue;
-                    candidates.Add(cand);
+                    Item_Object candidate = pool[i];
+                    if (candidate == null) continue;
+                    string candidateKey = Key(ItemName(candidate));
+                    if (string.IsNullOrEmpty(candidateKey) || string.Equals(candidateKey, avoidDonor, StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(candidateKey, avoidGroup, StringComparison.OrdinalIgnoreCase)) continue;
+                    candidates.Add(candidate);
                 }
             }
             // Last resort: any group member.
@@ -1107,7 +1107,7 @@ namespace BrisaVio
                 // Fingerprints the item's asset before and after applying. Equal non-zero values
                 // mean the asset field ended up the same, and the next candidate is tried. A
                 // visual-only target never has its asset written, so it is not compared.
-                int donorFp = VisualFingerprint(AssetField == null ? null : AssetField.GetValue(item.itemData) as Item_Object);
+                int beforeFp = VisualFingerprint(AssetField == null ? null : AssetField.GetValue(item.itemData) as Item_Object);
                 bool targetIsFloppy = IsFloppyGroup(groupIndex);
                 bool targetIsRoach = IsRoachGroup(groupIndex);
                 // Trinket and floppy groups only take on looks. Roach groups take on function but
@@ -1116,13 +1116,13 @@ namespace BrisaVio
                 ApplyPickupVisuals(item, donor, targetVisualOnly, targetIsRoach);
 
                 int appliedFp = VisualFingerprint(AssetField == null ? null : AssetField.GetValue(item.itemData) as Item_Object);
-                bool sameAsOriginal = !targetVisualOnly && donorFp != 0 && appliedFp != 0 && donorFp == appliedFp;
+                bool sameAsOriginal = !targetVisualOnly && beforeFp != 0 && appliedFp != 0 && beforeFp == appliedFp;
 
                 if (!sameAsOriginal)
                 {
                     LastPickupDonor[key] = donorKey;
                     LastDonorByGroup[groupIndex] = donorKey;
-                    LastDonorByItem[before] = donorKey;
+                    LastDonorByItem[itemHash] = donorKey;
                     seen.Add(donorKey);
                     WriteHistory(item.itemData, seen);
                     DelusionsArtifactState.Apply(item.itemData);
@@ -1152,7 +1152,7 @@ namespace BrisaVio
 
                 LastPickupDonor[key] = donorKey;
                 LastDonorByGroup[groupIndex] = donorKey;
-                LastDonorByItem[before] = donorKey;
+                LastDonorByItem[itemHash] = donorKey;
                 seen.Add(donorKey);
                 WriteHistory(item.itemData, seen);
                 DelusionsArtifactState.Apply(item.itemData);
@@ -1384,10 +1384,10 @@ namespace BrisaVio
                         FieldInfo fld = typeof(Item).GetField(FunctionalFields[fi], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                         if (fld == null) continue;
                         object value = fld.GetValue(donorItem);
-                        IList value_list = value as IList;
+                        IList valueList = value as IList;
                         // Lists are cloned so target and donor don't share one list. The copy is
                         // shallow, so the elements themselves are still shared.
-                        if (value_list != null) value = CloneList(value_list);
+                        if (valueList != null) value = CloneList(valueList);
                         fld.SetValue(target, value);
                     }
                     if (keepValue && WorthField != null) WorthField.SetValue(target, savedWorth);
@@ -1694,14 +1694,14 @@ namespace BrisaVio
                 if (donorHand == null) donorHand = FindLoadedHandPrefab(k);
                 if (donorHand == null) continue;
                 HandItem targetHand = item.handItemAsset;
-                if (targetHand == null || ((object)donorHand).GetType() != ((object)targetHand).GetType())
+                if (targetHand == null || donorHand.GetType() != targetHand.GetType())
                 {
                     // Each key's hand-type skip is logged once.
                     if (!LoggedHandSkip.Contains(key))
                     {
                         LoggedHandSkip.Add(key);
                         WKLog.Info("Delusions hand: skip '" + key + "' (incompatible hand type '"
-                            + ((object)donorHand).GetType().Name + "').");
+                            + donorHand.GetType().Name + "').");
                     }
                     continue;
                 }

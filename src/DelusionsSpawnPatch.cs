@@ -33,12 +33,12 @@ namespace BrisaVio
         /// Per item object, the unscaledTime before which further tries are skipped. It is always
         /// set one second ahead.
         /// </summary>
-        private static readonly Dictionary<int, float> LastTry = new Dictionary<int, float>();
+        private static readonly Dictionary<int, float> NextTry = new Dictionary<int, float>();
         /// <summary>
-        /// Same throttle as LastTry, but per Hand instance and with a 0.4 s window, keyed by
+        /// Same throttle as NextTry, but per Hand instance and with a 0.4 s window, keyed by
         /// identity hash.
         /// </summary>
-        private static readonly Dictionary<int, float> LastSprite = new Dictionary<int, float>();
+        private static readonly Dictionary<int, float> NextSpriteSwap = new Dictionary<int, float>();
         private static readonly HashSet<string> Probed = new HashSet<string>();
         private static readonly HashSet<string> LoggedHandSwap = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
@@ -49,14 +49,14 @@ namespace BrisaVio
         private static readonly HashSet<string> LoggedHandFinal = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Clears only per-instance state. The log-once sets and LastSprite survive, so a sprite
+        /// Clears only per-instance state. The log-once sets and NextSpriteSwap survive, so a sprite
         /// throttled just before a reset stays throttled for up to 0.4 s.
         /// </summary>
         internal static void ResetItemHooks()
         {
             Done.Clear();
             Attempts.Clear();
-            LastTry.Clear();
+            NextTry.Clear();
             HandChoice.Clear();
             HandDonors.Clear();
         }
@@ -225,7 +225,7 @@ namespace BrisaVio
         /// <summary>
         /// Applies the artifact's item data swap to the item.
         /// </summary>
-        private static void AssignHandDonor(Item item)
+        private static void ApplyArtifactState(Item item)
         {
             // ActiveForHooks is checked here as well, so callers may pass null or call this while
             // the modifier is off.
@@ -235,7 +235,7 @@ namespace BrisaVio
 
         private static void AfterItemInitialize(object __instance)
         {
-            try { AssignHandDonor(__instance as Item); }
+            try { ApplyArtifactState(__instance as Item); }
             catch (Exception ex) { WKLog.Warn("Delusions hand post-initialize failed: " + ex.Message); }
         }
 
@@ -303,10 +303,10 @@ namespace BrisaVio
             {
                 Item item = __instance as Item;
                 // The held look is randomized first, then the artifact data swap is applied.
-                // AssignHandDonor runs even when the check on this line fails, because it repeats
+                // ApplyArtifactState runs even when the check on this line fails, because it repeats
                 // that check itself.
                 if (item != null && DelusionsEffect.ActiveForHooks) DelusionsEffect.RandomizeHeld(item);
-                AssignHandDonor(item); // covers an item the spawn hook missed
+                ApplyArtifactState(item); // covers an item the spawn hook missed
             }
             catch (Exception ex) { WKLog.Warn("Delusions hand swap failed: " + ex.Message); }
         }
@@ -324,9 +324,9 @@ namespace BrisaVio
                 // Probed.Add makes this a once-per-key probe. Later items with the same key pay
                 // only for the key computation.
                 if (string.IsNullOrEmpty(key) || !Probed.Add(key)) return;
-                const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-                FieldInfo assetField = typeof(Item).GetField("itemAsset", F);
-                FieldInfo handField = typeof(Item).GetField("handItemAsset", F);
+                const BindingFlags Flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+                FieldInfo assetField = typeof(Item).GetField("itemAsset", Flags);
+                FieldInfo handField = typeof(Item).GetField("handItemAsset", Flags);
                 UnityEngine.Object asset = assetField == null ? null : assetField.GetValue(item) as UnityEngine.Object;
                 UnityEngine.Object hand = handField == null ? null : handField.GetValue(item) as UnityEngine.Object;
                 WKLog.Info("Delusions: probe " + key + " asset=" + (asset == null ? "<null>" : asset.name)
@@ -342,12 +342,12 @@ namespace BrisaVio
                 Item_Object obj = __instance as Item_Object;
                 if (obj == null || !DelusionsEffect.ActiveForHooks || !DelusionsEffect.IsAffected(obj.itemData)) return;
                 int id = obj.GetInstanceID();
-                float now;
-                // Shared one-second throttle. Example: a pickup at t=10.0 sets LastTry to 11.0, so
+                float until;
+                // Shared one-second throttle. Example: a pickup at t=10.0 sets NextTry to 11.0, so
                 // an OnPlaceInInventory at t=10.2 for the same object does nothing and one pickup
                 // yields one re-roll.
-                if (LastTry.TryGetValue(id, out now) && UnityEngine.Time.unscaledTime < now) return;
-                LastTry[id] = UnityEngine.Time.unscaledTime + 1f;
+                if (NextTry.TryGetValue(id, out until) && UnityEngine.Time.unscaledTime < until) return;
+                NextTry[id] = UnityEngine.Time.unscaledTime + 1f;
                 // Done and Attempts are cleared so the object counts as not randomized until
                 // RandomizePickup succeeds below.
                 Done.Remove(id);
@@ -371,9 +371,9 @@ namespace BrisaVio
                 if (obj == null || !DelusionsEffect.ActiveForHooks || !DelusionsEffect.IsAffected(obj.itemData)) return;
                 int id = obj.GetInstanceID();
                 if (Done.Contains(id)) return;
-                float now;
-                if (LastTry.TryGetValue(id, out now) && UnityEngine.Time.unscaledTime < now) return;
-                LastTry[id] = UnityEngine.Time.unscaledTime + 1f;
+                float until;
+                if (NextTry.TryGetValue(id, out until) && UnityEngine.Time.unscaledTime < until) return;
+                NextTry[id] = UnityEngine.Time.unscaledTime + 1f;
                 if (!Attempts.ContainsKey(id))
                 {
                     Attempts[id] = 0;
@@ -395,9 +395,9 @@ namespace BrisaVio
                 DelusionsEffect.RequestPass();
                 if (__instance != null)
                 {
-                    FieldInfo name = __instance.GetType().GetField("levelName",
+                    FieldInfo levelNameField = __instance.GetType().GetField("levelName",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (name != null) name.GetValue(__instance);
+                    if (levelNameField != null) levelNameField.GetValue(__instance);
                 }
             }
             catch { }
@@ -525,8 +525,8 @@ namespace BrisaVio
                 float until;
                 // Throttled per Hand instance: a redraw within 0.4 s of the last swap keeps
                 // whatever the game just set.
-                if (LastSprite.TryGetValue(id, out until) && UnityEngine.Time.unscaledTime < until) return;
-                LastSprite[id] = UnityEngine.Time.unscaledTime + 0.4f;
+                if (NextSpriteSwap.TryGetValue(id, out until) && UnityEngine.Time.unscaledTime < until) return;
+                NextSpriteSwap[id] = UnityEngine.Time.unscaledTime + 0.4f;
 
                 FieldInfo renderField = __instance.GetType().GetField("handSprite",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
