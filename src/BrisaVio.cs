@@ -34,8 +34,7 @@ namespace BrisaVio
                     WKLog.Info("=== Evrovia status ===");
                     WKLog.Info("Selected bindings: " + BindingState.Describe() + ".");
                     SpawnAudit.LogPools();
-                    ENT_Player logPlayer = ENT_Player.GetPlayer();
-                    BuffAudit.LogRunBuffs(logPlayer);
+                    BuffAudit.LogRunBuffs(ENT_Player.GetPlayer());
                 }
                 // Text is rebuilt at most every 0.25 s of unscaled time, so OnGUI, which can run
                 // several times a frame, only draws cached strings. Unscaled time keeps the
@@ -624,8 +623,7 @@ namespace BrisaVio
 
         private static string ReadString(object target, string name)
         {
-            object value = ReadField(target, name);
-            return value as string;
+            return ReadField(target, name) as string;
         }
     }
 

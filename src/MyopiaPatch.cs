@@ -33,7 +33,7 @@ namespace BrisaVio
         {
             try
             {
-                MethodInfo target = AccessTools.Method("BaseCRTEffect:ProcessEffect", null, null);
+                MethodInfo target = AccessTools.Method("BaseCRTEffect:ProcessEffect");
                 if (target == null)
                 {
                     WKLog.Warn("Myopia: BaseCRTEffect.ProcessEffect not found; blur unavailable.");

@@ -294,7 +294,7 @@ namespace BrisaVio
             // flags searches public members only.
             if (hands != null) for (int i = 0; i < hands.Length; i++) { object h = hands.GetValue(i); FieldInfo f = h == null ? null : h.GetType().GetField("currentItem"); Item x = f == null ? null : f.GetValue(h) as Item; if (x != null && x != exclude && IsWeaponOrTool(x) && !IsTrinket(x)) n++; }
             IList pouches = ReadList(inventory, "pouches");
-            if (pouches != null) foreach (object c in pouches) { if (c == null) continue; FieldInfo items = c.GetType().GetField("pouchItems", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance); IList stored = items == null ? null : items.GetValue(c) as IList; if (stored == null) continue; foreach (object o in stored) { Item x = o as Item; if (x != null && x != exclude && IsWeaponOrTool(x) && !IsTrinket(x)) n++; } }
+            if (pouches != null) foreach (object c in pouches) { if (c == null) continue; FieldInfo itemsField = c.GetType().GetField("pouchItems", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance); IList stored = itemsField == null ? null : itemsField.GetValue(c) as IList; if (stored == null) continue; foreach (object o in stored) { Item x = o as Item; if (x != null && x != exclude && IsWeaponOrTool(x) && !IsTrinket(x)) n++; } }
             return n;
         }
 
@@ -514,8 +514,8 @@ namespace BrisaVio
                     if (state != null)
                     {
                         MethodInfo getLevel = state.GetType().GetMethod("GetLevel", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                        Component direct = getLevel == null ? null : getLevel.Invoke(state, null) as Component;
-                        if (direct != null) return direct;
+                        Component level = getLevel == null ? null : getLevel.Invoke(state, null) as Component;
+                        if (level != null) return level;
                     }
                 }
                 string want = MassForms.CurrentLevelName();
@@ -544,11 +544,11 @@ namespace BrisaVio
         {
             try
             {
-                Type db = AccessTools.TypeByName("WKAssetDatabase");
-                if (db == null) return null;
-                UnityEngine.Object database = Resources.Load("WK_AssetDatabase", db);
+                Type databaseType = AccessTools.TypeByName("WKAssetDatabase");
+                if (databaseType == null) return null;
+                UnityEngine.Object database = Resources.Load("WK_AssetDatabase", databaseType);
                 if (database == null) return null;
-                FieldInfo regions = db.GetField("regionAssets", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo regions = databaseType.GetField("regionAssets", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 IList regionList = regions == null ? null : regions.GetValue(database) as IList;
                 if (regionList == null) return null;
                 for (int r = 0; r < regionList.Count; r++)

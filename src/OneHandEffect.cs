@@ -44,7 +44,7 @@ namespace BrisaVio
         {
             try
             {
-                MethodInfo swap = AccessTools.Method("Inventory:SwapHands", null, null);
+                MethodInfo swap = AccessTools.Method("Inventory:SwapHands");
                 if (swap == null)
                 {
                     WKLog.Warn("One Hand: Inventory.SwapHands not found.");
@@ -318,8 +318,8 @@ namespace BrisaVio
                     return;
                 }
                 Type t = typeof(Inventory);
-                FieldInfo pf = t.GetField("pouches", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                IList pouches = pf == null ? null : pf.GetValue(inv) as IList;
+                FieldInfo pouchesField = t.GetField("pouches", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                IList pouches = pouchesField == null ? null : pouchesField.GetValue(inv) as IList;
                 // With one pouch or fewer, or an unreadable pouches list, the game's
                 // RemoveExtraPouch is used instead. In that case the log shows count=-1 when the
                 // list could not be read.
@@ -333,21 +333,21 @@ namespace BrisaVio
                 // Items are dropped while the pouch's item list and visual can still be read.
                 DropPouchItems(target);
                 pouches.Remove(target);
-                FieldInfo ef = t.GetField("extraPouches", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                IList extra = ef == null ? null : ef.GetValue(inv) as IList;
+                FieldInfo extraPouchesField = t.GetField("extraPouches", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                IList extra = extraPouchesField == null ? null : extraPouchesField.GetValue(inv) as IList;
                 if (extra != null)
                 {
                     // The same pouch object is also taken out of extraPouches if it is listed
                     // there.
                     extra.Remove(target);
                 }
-                MethodInfo up = t.GetMethod("UpdatePouches", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                if (up != null)
+                MethodInfo updatePouches = t.GetMethod("UpdatePouches", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (updatePouches != null)
                 {
                     // UpdatePouches is tried with a bool argument first, then without one. An
                     // exception from the second attempt falls to the outer catch.
-                    try { up.Invoke(inv, new object[] { false }); }
-                    catch { up.Invoke(inv, null); }
+                    try { updatePouches.Invoke(inv, new object[] { false }); }
+                    catch { updatePouches.Invoke(inv, null); }
                 }
                 WKLog.Info("One Hand: pouch removed, " + pouches.Count + " pouch(es) left.");
             }
@@ -367,15 +367,15 @@ namespace BrisaVio
                 {
                     return;
                 }
-                Type pt = pouch.GetType();
-                FieldInfo pif = pt.GetField("pouchItems", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                IList items = pif == null ? null : pif.GetValue(pouch) as IList;
+                Type pouchType = pouch.GetType();
+                FieldInfo pouchItemsField = pouchType.GetField("pouchItems", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                IList items = pouchItemsField == null ? null : pouchItemsField.GetValue(pouch) as IList;
                 if (items == null)
                 {
                     return;
                 }
-                FieldInfo vf = pt.GetField("pouchVisual", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                object visual = vf == null ? null : vf.GetValue(pouch);
+                FieldInfo visualField = pouchType.GetField("pouchVisual", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                object visual = visualField == null ? null : visualField.GetValue(pouch);
                 Component visualComp = visual as Component;
                 // One drop point serves all items, offset once by up to 0.3 units from the visual.
                 // With no visual, the items land at the world origin.
@@ -387,16 +387,16 @@ namespace BrisaVio
                     {
                         continue;
                     }
-                    MethodInfo gm = typeof(Item).GetMethod("GetDropObject",
+                    MethodInfo getDrop = typeof(Item).GetMethod("GetDropObject",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
                         new[] { typeof(bool) }, null);
-                    Item_Object go = gm == null ? null : gm.Invoke(item, new object[] { true }) as Item_Object;
-                    if (go == null)
+                    Item_Object dropObject = getDrop == null ? null : getDrop.Invoke(item, new object[] { true }) as Item_Object;
+                    if (dropObject == null)
                     {
                         continue;
                     }
-                    go.gameObject.SetActive(true);
-                    go.transform.position = drop;
+                    dropObject.gameObject.SetActive(true);
+                    dropObject.transform.position = drop;
                 }
             }
             catch
@@ -429,12 +429,12 @@ namespace BrisaVio
                 try
                 {
                     Inventory inv = Inventory.instance != null ? Inventory.instance : ENT_Player.GetInventory();
-                    MethodInfo drop = typeof(Inventory).GetMethod("MoveItemFromHandToInventoryScreen",
+                    MethodInfo moveToInventory = typeof(Inventory).GetMethod("MoveItemFromHandToInventoryScreen",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
                         new[] { typeof(Vector3), typeof(int) }, null);
-                    if (inv != null && drop != null && _player != null)
+                    if (inv != null && moveToInventory != null && _player != null)
                     {
-                        drop.Invoke(inv, new object[] { _player.transform.position, index });
+                        moveToInventory.Invoke(inv, new object[] { _player.transform.position, index });
                     }
                 }
                 catch
@@ -448,27 +448,27 @@ namespace BrisaVio
                 // Hide the hand's model and lock its input.
                 try
                 {
-                    Type ht = hand.GetType();
-                    FieldInfo mf = ht.GetField("handModel", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    Transform model = mf == null ? null : mf.GetValue(hand) as Transform;
+                    Type handType = hand.GetType();
+                    FieldInfo modelField = handType.GetField("handModel", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    Transform model = modelField == null ? null : modelField.GetValue(hand) as Transform;
                     if (model != null)
                     {
                         model.gameObject.SetActive(false);
                     }
-                    FieldInfo cif = ht.GetField("canInteract", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (cif != null && cif.FieldType == typeof(bool))
+                    FieldInfo canInteractField = handType.GetField("canInteract", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (canInteractField != null && canInteractField.FieldType == typeof(bool))
                     {
-                        cif.SetValue(hand, false);
+                        canInteractField.SetValue(hand, false);
                     }
-                    FieldInfo mlf = ht.GetField("moveLocked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (mlf != null && mlf.FieldType == typeof(bool))
+                    FieldInfo moveLockedField = handType.GetField("moveLocked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (moveLockedField != null && moveLockedField.FieldType == typeof(bool))
                     {
-                        mlf.SetValue(hand, true);
+                        moveLockedField.SetValue(hand, true);
                     }
-                    MethodInfo sci = ht.GetMethod("SetCanInteract", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (sci != null)
+                    MethodInfo setCanInteract = handType.GetMethod("SetCanInteract", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (setCanInteract != null)
                     {
-                        sci.Invoke(hand, new object[] { false });
+                        setCanInteract.Invoke(hand, new object[] { false });
                     }
                 }
                 catch
