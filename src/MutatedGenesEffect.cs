@@ -83,7 +83,7 @@ namespace BrisaVio
                 addPerk.Invoke(_player, args);
                 // Set only after AddPerk returns, so a throwing call leaves this unset.
                 _current = perk;
-                WKLog.Info("Mutated Genes: rolled vanilla perk " + ReadName(perk) + ".");
+                WKLog.Info("Mutated Genes: rolled vanilla perk " + ReadId(perk) + ".");
             }
             catch (Exception ex)
             {
@@ -151,11 +151,11 @@ namespace BrisaVio
                 {
                     return;
                 }
-                string name = ReadName(_current);
+                string id = ReadId(_current);
                 MethodInfo remove = typeof(ENT_Player).GetMethod("RemovePerk", new Type[] { typeof(string), typeof(bool) });
-                if (remove != null && name != null)
+                if (remove != null && id != null)
                 {
-                    remove.Invoke(_player, new object[] { name, true });
+                    remove.Invoke(_player, new object[] { id, true });
                 }
                 _current = null;
             }
@@ -164,12 +164,12 @@ namespace BrisaVio
             }
         }
 
-        private static string ReadName(object perk)
+        private static string ReadId(object perk)
         {
             // Returns null when there is no id field or it is not a string. RemoveCurrent then
             // skips removal but still clears _current.
-            FieldInfo id = perk.GetType().GetField("id", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-            return id == null ? null : id.GetValue(perk) as string;
+            FieldInfo idField = perk.GetType().GetField("id", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+            return idField == null ? null : idField.GetValue(perk) as string;
         }
 
         private static MethodInfo FindAddPerk()

@@ -149,10 +149,9 @@ namespace BrisaVio
                     }
                     // mirror the vanilla blink distance and mask
                     var distField = blinkEyeType.GetField("blinkDistance", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    object dist;
                     if (distField != null)
                     {
-                        dist = distField.GetValue(source);
+                        object dist = distField.GetValue(source);
                         // Values of 0.1 or less are ignored, which keeps the 14 m default.
                         if (dist is float && (float)dist > 0.1f) _blinkDistance = (float)dist;
                     }
@@ -315,7 +314,7 @@ namespace BrisaVio
             if (_targetParticlesGo != null)
             {
                 _targetParticlesGo.SetActive(true);
-                if (_targetParticles != null) MyopiaParticleExtensions.CallParticle(this, "Play");
+                if (_targetParticles != null) this.CallParticle("Play");
             }
             if (_targetLampGo != null)
             {
@@ -327,7 +326,7 @@ namespace BrisaVio
 
         void HideIndicator()
         {
-            if (_targetParticles != null) MyopiaParticleExtensions.CallParticle(this, "Stop");
+            if (_targetParticles != null) this.CallParticle("Stop");
             if (_targetParticlesGo != null) _targetParticlesGo.SetActive(false);
             if (_targetLampGo != null) { SetLampActive(false); _targetLampGo.SetActive(false); }
             if (_fallbackLight != null) _fallbackLight.enabled = false;

@@ -26,7 +26,7 @@ namespace BrisaVio
         private const int FreeAttempts = 16;
         private const int SurfaceAttempts = 20;
 
-        private struct Size { internal Vector3 Extents; }
+        private struct Size { internal Vector3 Dimensions; }
 
         /// <summary>
         /// Keyed by prefab instance id and never cleared, so each prefab is measured once per
@@ -38,7 +38,7 @@ namespace BrisaVio
         /// Per-owner throttle for the "no valid point" warning. Owner names are matched ignoring
         /// case.
         /// </summary>
-        private static readonly Dictionary<string, float> LastFailureLog =
+        private static readonly Dictionary<string, float> NextFailureLogTime =
             new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
 
         internal static GameObject SpawnFree(GameObject prefab, ENT_Player player, string owner, bool roomy)
@@ -48,8 +48,8 @@ namespace BrisaVio
             Size size = SizeOf(prefab);
             // Half the larger horizontal size, at least 0.35. For example, a 2 × 3 × 1 body gives
             // 1.0 here and height 3.
-            float clearance = Mathf.Max(0.35f, Mathf.Max(size.Extents.x, size.Extents.z) * 0.5f);
-            float height = Mathf.Max(0.6f, size.Extents.y);
+            float clearance = Mathf.Max(0.35f, Mathf.Max(size.Dimensions.x, size.Dimensions.z) * 0.5f);
+            float height = Mathf.Max(0.6f, size.Dimensions.y);
 
             for (int attempt = 0; attempt < FreeAttempts; attempt++)
             {
@@ -102,8 +102,8 @@ namespace BrisaVio
         {
             // Checks a sphere a quarter of the smaller horizontal size, at least 0.3, centred low
             // on the body. Walls higher up are therefore allowed.
-            float headroom = Mathf.Max(0.3f, Mathf.Min(size.Extents.x, size.Extents.z) * 0.25f);
-            float height = Mathf.Max(0.5f, size.Extents.y);
+            float probeRadius = Mathf.Max(0.3f, Mathf.Min(size.Dimensions.x, size.Dimensions.z) * 0.25f);
+            float height = Mathf.Max(0.5f, size.Dimensions.y);
 
             for (int attempt = 0; attempt < 6; attempt++)
             {
@@ -113,7 +113,7 @@ namespace BrisaVio
                 if (!ModSpawnRegistry.IsClear(feet, MinSeparation)) continue;
 
                 Vector3 mid = feet + Vector3.up * (height * 0.25f + 0.2f);
-                Collider[] found = Physics.OverlapSphere(mid, headroom, ~0, QueryTriggerInteraction.Ignore);
+                Collider[] found = Physics.OverlapSphere(mid, probeRadius, ~0, QueryTriggerInteraction.Ignore);
                 if (NearCount(found, feet) > 0) continue;
 
                 try
@@ -193,7 +193,7 @@ namespace BrisaVio
 
         // Room above the feet: nothing overhead within the body height and
         // nothing inside the body volume.
-        private static bool HasRoom(Vector3 feet, float radius, float height, bool roomy)
+        private static bool HasRoom(Vector3 feet, float radius, float height, bool strictRoom)
         {
             Vector3 center = feet + Vector3.up * (height * 0.5f + 0.2f);
 
@@ -205,7 +205,7 @@ namespace BrisaVio
                 && up.point.y < feet.y + height)
                 return false;
 
-            if (!roomy)
+            if (!strictRoom)
             {
                 // Here radius is the clearance, which is already half the body width. So with
                 // clearance 1.0 this sphere is 0.5 across its radius.
@@ -330,8 +330,7 @@ namespace BrisaVio
 
             if (!initialized) bounds = new Bounds(Vector3.zero, new Vector3(1f, 1f, 1f));
 
-            // Extents holds the full bounds size, not half of it.
-            Size size = new Size { Extents = bounds.size };
+            Size size = new Size { Dimensions = bounds.size };
             SizeCache[id] = size;
             return size;
         }
@@ -340,8 +339,8 @@ namespace BrisaVio
         {
             float next;
             // At most one warning per owner every 10 unscaled seconds.
-            if (LastFailureLog.TryGetValue(owner, out next) && Time.unscaledTime < next) return;
-            LastFailureLog[owner] = Time.unscaledTime + 10f;
+            if (NextFailureLogTime.TryGetValue(owner, out next) && Time.unscaledTime < next) return;
+            NextFailureLogTime[owner] = Time.unscaledTime + 10f;
             WKLog.Warn("SpawnVolume: no valid " + mode + " point for '" + prefabName + "' (" + owner + ").");
         }
     }

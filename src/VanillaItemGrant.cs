@@ -120,8 +120,8 @@ namespace BrisaVio
                 FieldInfo saveField = statManager == null ? null : statManager.GetField("saveData",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 object save = saveField == null ? null : saveField.GetValue(null);
-                MethodInfo get = save == null ? null : save.GetType().GetMethod("GetGamemodeTrinkets", All);
-                IEnumerable saved = get == null || name == null ? null : get.Invoke(save, new object[] { name }) as IEnumerable;
+                MethodInfo getTrinkets = save == null ? null : save.GetType().GetMethod("GetGamemodeTrinkets", All);
+                IEnumerable saved = getTrinkets == null || name == null ? null : getTrinkets.Invoke(save, new object[] { name }) as IEnumerable;
                 if (saved == null) return null;
                 HashSet<string> result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (object o in saved)

@@ -61,14 +61,9 @@ namespace BrisaVio
                 else if (m.Name == "IsGrounded" && m.GetParameters().Length == 0) _isGrounded = m;
                 else if (m.Name == "GetVelocity" && m.GetParameters().Length == 0 && m.ReturnType == typeof(Vector3)) _getVelocity = m;
             }
-            _handholdType = AccessToolsType("CL_Handhold");
+            _handholdType = AccessTools.TypeByName("CL_Handhold");
             WKLog.Info("Nerotmesis: dropHang=" + (_dropHang != null)
                 + " grounded=" + (_isGrounded != null) + " handhold=" + (_handholdType != null));
-        }
-
-        static Type AccessToolsType(string name)
-        {
-            return AccessTools.TypeByName(name);
         }
 
         void Update()
