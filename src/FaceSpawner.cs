@@ -98,11 +98,10 @@ namespace BrisaVio
 			if (_forms.Count > 0) return;
 
 			List<Component> faces = MassForms.InstancesOf("DEN_Face");
-			int i;
-			for (i = 0; i < faces.Count; i++)
+			for (int i = 0; i < faces.Count; i++)
 				if (faces[i] != null && !_forms.Contains(faces[i])) { _forms.Add(faces[i]); LogAdopt(faces[i]); }
 			List<Component> hunters = MassForms.InstancesOf("DEN_Hunter");
-			for (i = 0; i < hunters.Count; i++)
+			for (int i = 0; i < hunters.Count; i++)
 				if (hunters[i] != null && !_forms.Contains(hunters[i])) { _forms.Add(hunters[i]); LogAdopt(hunters[i]); }
 		}
 

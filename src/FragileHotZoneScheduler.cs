@@ -100,9 +100,8 @@ namespace BrisaVio
 								System.Reflection.FieldInfo boundsField = mLevel.GetField("levelBounds",
 									System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
 								object boundsObj = boundsField == null ? null : boundsField.GetValue(level);
-								if (boundsObj is Bounds raw)
+								if (boundsObj is Bounds b)
 								{
-									Bounds b = raw;
 									// Bounds with near-zero size are skipped (squared size 0.01 or
 									// less, a diagonal of about 0.1), but the level position is
 									// still added below.
@@ -128,15 +127,15 @@ namespace BrisaVio
 		{
 			try
 			{
-				System.Type wl = HarmonyLib.AccessTools.TypeByName("WorldLoader");
-				if (wl == null) return null;
-				System.Reflection.FieldInfo inst = wl.GetField("instance",
+				System.Type worldLoaderType = HarmonyLib.AccessTools.TypeByName("WorldLoader");
+				if (worldLoaderType == null) return null;
+				System.Reflection.FieldInfo instanceField = worldLoaderType.GetField("instance",
 					System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-				object loader = inst == null ? null : inst.GetValue(null);
+				object loader = instanceField == null ? null : instanceField.GetValue(null);
 				if (loader == null) return null;
-				System.Reflection.FieldInfo levels = wl.GetField("levels",
+				System.Reflection.FieldInfo levelsField = worldLoaderType.GetField("levels",
 					System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-				return levels == null ? null : levels.GetValue(loader) as System.Collections.IList;
+				return levelsField == null ? null : levelsField.GetValue(loader) as System.Collections.IList;
 			}
 			catch { return null; }
 		}

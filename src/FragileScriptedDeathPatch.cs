@@ -54,7 +54,7 @@ namespace BrisaVio
 			catch {}
 		}
 
-		private static void TryPatch(HarmonyLib.Harmony harmony, string target, string postfixName)
+		private static void TryPatch(HarmonyLib.Harmony harmony, string target, string patchName)
 		{
 			try
 			{
@@ -64,14 +64,14 @@ namespace BrisaVio
 					WKLog.Warn("Fragile: " + target + " not found.");
 					return;
 				}
-				var post = new HarmonyLib.HarmonyMethod(typeof(FragileScriptedDeathPatch).GetMethod(postfixName,
+				var patch = new HarmonyLib.HarmonyMethod(typeof(FragileScriptedDeathPatch).GetMethod(patchName,
 					BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic));
 				// Zone entry and Mother run as prefixes, so Fragile acts before the original; the
 				// heater is a postfix on its FixedUpdate.
-				if (postfixName == "BeforeZoneEnter" || postfixName == "BeforeMotherKill")
-					harmony.Patch(method, prefix: post);
+				if (patchName == "BeforeZoneEnter" || patchName == "BeforeMotherKill")
+					harmony.Patch(method, prefix: patch);
 				else
-					harmony.Patch(method, postfix: post);
+					harmony.Patch(method, postfix: patch);
 				WKLog.Info("Fragile: patched " + target + ".");
 			}
 			catch (System.Exception e)

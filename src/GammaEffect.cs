@@ -58,8 +58,7 @@ namespace BrisaVio
                 {
                     return null;
                 }
-                UnityEngine.Object found = FindObjectOfType(t);
-                return found as Component;
+                return FindObjectOfType(t) as Component;
             }
             catch
             {

@@ -31,7 +31,7 @@ namespace BrisaVio
 			// The count resets only here, so the cap of 8 applies per run.
 			_spawned = 0;
 			if (!_active) return;
-			List<GameObject> roster = DenizenCatalog.Get("small");
+			List<GameObject> roster = DenizenCatalog.Get(DenizenCatalog.Small);
 			WKLog.Info("Hostility: small denizen pool = " + roster.Count + ", max " + MaxSpawns + " spawns.");
 		}
 
@@ -64,7 +64,7 @@ namespace BrisaVio
 
 			// Hostility roster first; stock small as fallback.
 			List<GameObject> pool = DenizenNames.ResolveAll(DenizenNames.Hostility);
-			if (pool.Count == 0) pool = DenizenCatalog.Get("small");
+			if (pool.Count == 0) pool = DenizenCatalog.Get(DenizenCatalog.Small);
 			if (pool.Count == 0) return;
 			GameObject go = pool[Random.Range(0, pool.Count)];
 			string n = go.name.ToLowerInvariant();

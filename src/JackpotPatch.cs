@@ -22,9 +22,9 @@ namespace BrisaVio
                     WKLog.Warn("Jackpot: CL_Prop.Kill not found.");
                     return;
                 }
-                MethodInfo cb = typeof(JackpotPatch).GetMethod("AfterKill",
+                MethodInfo after = typeof(JackpotPatch).GetMethod("AfterKill",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                harmony.Patch(target, postfix: new HarmonyMethod(cb));
+                harmony.Patch(target, postfix: new HarmonyMethod(after));
                 WKLog.Info("Jackpot: patched CL_Prop.Kill.");
             }
             catch (Exception ex)

@@ -23,9 +23,9 @@ namespace BrisaVio
                     WKLog.Warn("Run Away: damage entry point not found.");
                     return;
                 }
-                MethodInfo cb = typeof(MassAuraPatch).GetMethod("BeforeDamage",
+                MethodInfo before = typeof(MassAuraPatch).GetMethod("BeforeDamage",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                harmony.Patch(target, prefix: new HarmonyMethod(cb));
+                harmony.Patch(target, prefix: new HarmonyMethod(before));
                 WKLog.Info("Run Away: patched " + target.DeclaringType.Name + ".Damage for the 5m aura.");
             }
             catch (Exception ex)
@@ -43,26 +43,26 @@ namespace BrisaVio
             try
             {
                 if (!BindingState.IsActive("evrovia_run_away")) return true;
-                Component t = __instance as Component;
+                Component entity = __instance as Component;
                 // Objects outside a loaded scene, such as prefab assets, are left alone.
-                if (t == null || !t.gameObject.scene.IsValid()) return true;
+                if (entity == null || !entity.gameObject.scene.IsValid()) return true;
                 Type denizen = AccessTools.TypeByName("Denizen");
                 // Needed when the GameEntity fallback was patched, so that only Denizens get the
                 // aura.
-                if (denizen == null || t.GetComponent(denizen) == null) return true;
+                if (denizen == null || entity.GetComponent(denizen) == null) return true;
 
                 List<Component> masses = MassForms.Instances();
                 for (int i = 0; i < masses.Count; i++)
                 {
                     // Inclusive 5 m radius, measured between transform positions.
-                    if (Vector3.Distance(t.transform.position, masses[i].transform.position) <= 5f)
+                    if (Vector3.Distance(entity.transform.position, masses[i].transform.position) <= 5f)
                     {
                         // Unscaled time keeps this log to once every 5 seconds even when the time
                         // scale changes.
                         if (UnityEngine.Time.unscaledTime > _nextLog)
                         {
                             _nextLog = UnityEngine.Time.unscaledTime + 5f;
-                            WKLog.Info("Run Away: " + t.name + " is invincible inside the Mass aura.");
+                            WKLog.Info("Run Away: " + entity.name + " is invincible inside the Mass aura.");
                         }
                         return false;
                     }

@@ -35,7 +35,7 @@ namespace BrisaVio
             _next = Time.unscaledTime + 6f;
             _spawned = 0;
             if (_active)
-                WKLog.Info("Spooky Time: masks will appear anywhere (pool=" + DenizenCatalog.Get("spooky").Count + ", max " + MaxSpawns + ").");
+                WKLog.Info("Spooky Time: masks will appear anywhere (pool=" + DenizenCatalog.Get(DenizenCatalog.Spooky).Count + ", max " + MaxSpawns + ").");
         }
 
         internal void End()
@@ -62,7 +62,7 @@ namespace BrisaVio
 
             // Re-armed so the waiting message appears again on the next safe-area stay.
             _loggedSafe = false;
-            List<GameObject> masks = DenizenCatalog.Get("spooky");
+            List<GameObject> masks = DenizenCatalog.Get(DenizenCatalog.Spooky);
             // An empty pool switches the spawner off until the next Begin.
             if (masks.Count == 0) { WKLog.Warn("Spooky Time: no mask prefab in the denizen database."); _active = false; return; }
 

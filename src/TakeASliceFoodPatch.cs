@@ -35,12 +35,12 @@ namespace BrisaVio
         internal static void TickBreakroom()
         {
             if (!BindingState.IsActive("evrovia_take_a_slice")) return;
-            bool inSafe = MassForms.InBreakroom();
+            bool inBreakroom = MassForms.InBreakroom();
             // Acts only when the player crosses into or out of a breakroom. Staying inside does
             // not clear the stack again. While the binding is off, the flag is not updated.
-            if (inSafe == _wasInBreakroom) return;
-            _wasInBreakroom = inSafe;
-            if (!inSafe) return;
+            if (inBreakroom == _wasInBreakroom) return;
+            _wasInBreakroom = inBreakroom;
+            if (!inBreakroom) return;
 
             int cleared = 0;
             // Only forms returned by MassForms.Instances are cleared, and the food counter

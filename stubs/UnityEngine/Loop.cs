@@ -158,8 +158,3 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string name) { Active = new Scene { name = name }; }
     }
 }
-
-namespace UnityEngine.ResourceManagement.AsyncOperations
-{
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-}
