@@ -59,7 +59,7 @@ public static partial class CL_AssetManager
         injector.buff = new BuffContainer("injector", new[] { "addSpeed" }, new[] { 0.25f }, 20f);
         AddItem("Item_Injector", "Injector", "Medical", injector);
         AddItem("Item_Roach", "Roach", "Currency", Hand<HandItem>("Roach"));
-        AddBindingsAItems();
+        AddMilkFloppiesAndBlinkEye();
 
         Perk grip = AddPerk("perk_grip", "Grip Strength");
         AddPerk("perk_lightweight", "Lightweight");
@@ -97,7 +97,7 @@ public static partial class CL_AssetManager
         _db.entityPrefabs.Add(Body<GameEntity>("Entity_Jack").gameObject);
 
         // Levels, bottom to top; each region's subregions hold them.
-        M_Subregion entry = Sub("Region_Silos", "Silos_Entry"), brk = Sub("Region_Silos", "Silos_Break");
+        M_Subregion entry = Sub("Region_Silos", "Silos_Entry"), breakroom = Sub("Region_Silos", "Silos_Break");
         M_Subregion trough = Sub("Region_Pipeworks", "Pipeworks_Trough");
         M_Subregion lambda = Sub("Region_Lab", "Lab_Lambda"), hot = Sub("Region_Lab", "Lab_Hotzone");
         GameObject l = Level("M1_Intro_Entryway", true, entry);
@@ -105,7 +105,7 @@ public static partial class CL_AssetManager
         l = Level("M1_Silos_Climb", false, entry);
         Prop(l, "Prop_Box", 3f, 2f); Put(l, "Item_Piton", 1f, 2f); Put(l, "Item_Food_Bar", -1f, 2f); Put(l, "Item_SlugGrub", -2f, 3f);
         Put(l, "Denizen_Roach", 6f, 6f);
-        l = Level("M1_Breakroom", true, brk);
+        l = Level("M1_Breakroom", true, breakroom);
         Prop(l, "Prop_Locker", 3f, 2f); Put(l, "Item_Injector", 1f, 2f);
         Radio(l, new Vector3(1.5f, 0.5f, 0f), "RadioStation_Silos_FM", "RadioStation_Delta0019");
         Child(l, "Upgrade_Console", new Vector3(-3f, 0f, 3f)).AddComponent<UT_PerkGiver>().perks.Add(grip);
@@ -120,7 +120,7 @@ public static partial class CL_AssetManager
         Level("M3_Hotzone", false, hot);
     }
 
-    static partial void AddBindingsAItems();
+    static partial void AddMilkFloppiesAndBlinkEye();
 
     static GameObject Child(GameObject parent, string name, Vector3 local)
     {

@@ -161,9 +161,7 @@ public partial class HandItem_Buff : HandItem
     public override void Use()
     {
         if (Player == null || buff == null) return;
-        BuffContainer copy = new BuffContainer { id = buff.id, lifetime = buff.lifetime };
-        foreach (BuffContainer.Buff b in buff.buffs) copy.buffs.Add(new BuffContainer.Buff { id = b.id, amount = b.amount });
-        Player.AddBuff(copy);
+        Player.AddBuff(buff.Copy());
         Consume("inject");
     }
 }

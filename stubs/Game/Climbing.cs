@@ -128,8 +128,8 @@ public partial class ENT_Player
         _hangTime = 0f;
         grounded = false;
         transform.position = best.transform.position + Vector3.down;
-        CL_Handhold_Breakable held = best.GetComponent<CL_Handhold_Breakable>();
-        if (held != null) { held.held = true; if (!held.useTotalHoldTime) held.heldTime = 0f; }
+        CL_Handhold_Breakable breakable = best.GetComponent<CL_Handhold_Breakable>();
+        if (breakable != null) { breakable.held = true; if (!breakable.useTotalHoldTime) breakable.heldTime = 0f; }
         Debug.Log("Player grabbed " + best.name + ".");
         return true;
     }

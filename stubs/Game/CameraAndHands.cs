@@ -76,7 +76,7 @@ public partial class Hand
 
 public static partial class CL_AssetManager
 {
-    static partial void AddBindingsAItems()
+    static partial void AddMilkFloppiesAndBlinkEye()
     {
         AddItem("Item_Milk", "Milk", "Food", Food("Milk", 10f));
         AddItem("Item_Floppy_T1", "Floppy Disk", "Floppy", Hand<HandItem>("Floppy_T1"));

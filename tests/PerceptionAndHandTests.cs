@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Xunit;
 
-public class BindingsATests
+public class PerceptionAndHandTests
 {
     // Echo: sounds of both sound players are 1.6 times as loud; denizens are unseen, but only in the run's first 600 s.
     [Fact]
@@ -44,7 +44,7 @@ public class BindingsATests
         Harness.Fresh();
         string spawn = Harness.Run("pick evrovia_delusions", "start", "spawn Item_Beans", "spawn Item_Injector", "wait 0.5", "state");
         Assert.Contains("Item_Beans(Clone) (looks like Item_Milk), Item_Injector(Clone) (looks like Item_Food_Bar)", spawn);
-        Assert.Single(System.Text.RegularExpressions.Regex.Matches(spawn, "item visuals swapped for"));
+        Assert.Single(Regex.Matches(spawn, "item visuals swapped for"));
         string pass = Harness.Run("level M1_Silos_Climb", "wait 0.5", "state");
         Assert.Contains("Delusions: 2 item(s) in 1 group(s) [g6:2], replaced 4 model part(s).", pass);
         Assert.Contains("Item_Injector(Clone) (looks like Item_Food_Bar), Prop_Box, Item_Piton, Item_Food_Bar (looks like Item_Injector)", pass);

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Xunit;
 
-public class BindingsBTests
+public class ClimbingAndLevelTests
 {
     // Nerotmesis: handholds turn icy (blue, sliding); hanging on one (airborne, sliding), a slip lets go of it.
     [Fact]
