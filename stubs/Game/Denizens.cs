@@ -40,7 +40,7 @@ public partial class Denizen : GameEntity
     {
         base.Update();
         if (target == null) FindTarget();
-        Act();
+        if (target != null) Act();
     }
 
     protected virtual void Act()
